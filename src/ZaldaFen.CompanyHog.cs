@@ -32,7 +32,7 @@ namespace ZaldaFen.CompanyHog
         /// </summary>
         internal static int PendingDeliveries;
 
-        internal static bool TerminalShop;
+        internal static bool TerminalShop = true;
 
         /// <summary>
         /// Set by an order word and cleared by whatever sentence is parsed next.

@@ -341,9 +341,6 @@ namespace UnityEngine
             public ParticleSystemScalingMode scalingMode { get => p.m_scaling; set => p.m_scaling = value; }
             public float startLifetimeMultiplier { get => p.m_lifetime; set => p.m_lifetime = value; }
             public float startSizeMultiplier { get => p.m_size; set => p.m_size = value; }
-            public float startSpeedMultiplier { get => p.m_speed; set => p.m_speed = value; }
-            public float duration { get => p.m_duration; set => p.m_duration = value; }
-            public bool loop { get => p.m_loop; set => p.m_loop = value; }
             public bool playOnAwake { get => p.m_playOnAwake; set => p.m_playOnAwake = value; }
         }
         public struct EmissionModule
@@ -357,8 +354,8 @@ namespace UnityEngine
         MinMaxGradient m_startColor = Color.white;
         ParticleSystemSimulationSpace m_space;
         ParticleSystemScalingMode m_scaling = ParticleSystemScalingMode.Local;
-        float m_lifetime = 5f, m_size = 1f, m_speed = 5f, m_duration = 5f, m_rateTime = 10f, m_rateDist;
-        bool m_loop = true, m_playOnAwake = true, m_emission = true;
+        float m_lifetime = 5f, m_size = 1f, m_rateTime = 10f, m_rateDist;
+        bool m_playOnAwake = true, m_emission = true;
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public bool isPlaying { get; private set; }

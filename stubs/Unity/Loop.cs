@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         internal static readonly List<Object> s_toDestroy = new List<Object>();
         internal static readonly List<Object> s_assets = new List<Object>();
-        internal static Action<GameObject, PrimitiveType> AddRenderParts;
+        internal static Action<GameObject, PrimitiveType> AddRenderParts = RenderHooks.AddRenderParts;
         internal static Action<float> PhysicsStep;
         static readonly List<KeyValuePair<float, Action>> s_later = new List<KeyValuePair<float, Action>>();
         static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();

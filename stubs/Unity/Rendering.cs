@@ -400,8 +400,7 @@ namespace UnityEngine
 
     internal static class RenderHooks
     {
-        internal static void Init() => StubLoop.AddRenderParts = AddRenderParts;
-        static void AddRenderParts(GameObject go, PrimitiveType type)
+        internal static void AddRenderParts(GameObject go, PrimitiveType type)
         {
             var size = type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : type == PrimitiveType.Quad ? new Vector3(1f, 1f, 0f)
                 : type == PrimitiveType.Capsule || type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;

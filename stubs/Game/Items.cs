@@ -110,10 +110,12 @@ public class ScanNodeProperties : MonoBehaviour
     public bool requiresLineOfSight;
 }
 
+[System.Serializable]
 public class InteractEvent : UnityEvent<PlayerControllerB>
 {
 }
 
+[System.Serializable]
 public class InteractEventFloat : UnityEvent<float>
 {
 }

@@ -341,7 +341,7 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(All))
                 {
                     if (f.IsStatic || f.IsLiteral || s_own.Contains(f.Name) && t.Assembly == s_engine) continue;
-                    if (t.Assembly == s_engine) f.SetValue(to, Copy(f.GetValue(from), map, false));
+                    if (t.Assembly == s_engine) { if (!f.IsNotSerialized) f.SetValue(to, Copy(f.GetValue(from), map, false)); }
                     else if (Serialized(f)) f.SetValue(to, Copy(f.GetValue(from), map, true));
                 }
         }

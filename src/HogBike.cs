@@ -264,7 +264,7 @@ public partial class HogBike : MonoBehaviour, IHittable
     /// </summary>
     private float wheelRadius = 0.34f;
     private float smokeBaseRate = 10f;
-    private readonly List<(IRigConstraint, Transform, Vector3, Quaternion, float)> ikSaved = new List<(IRigConstraint, Transform, Vector3, Quaternion, float)>();
+    private readonly List<(IRigConstraint c, Transform tf, Vector3 pos, Quaternion rot, float w)> ikSaved = new List<(IRigConstraint, Transform, Vector3, Quaternion, float)>();
     private readonly List<Transform> flames = new List<Transform>();
     private readonly List<Material> flameMats = new List<Material>();
     private readonly List<HDAdditionalLightData> flameLights = new List<HDAdditionalLightData>();

@@ -310,3 +310,14 @@ public class Terminal : NetworkBehaviour
 
     public void PlayTerminalAudioServerRpc(int clipIndex) { }
 }
+
+public class FlashlightItem : GrabbableObject
+{
+    public Light flashlightBulb;
+}
+
+public class ShotgunItem : GrabbableObject
+{
+    public AudioClip[] gunShootSFX;
+    public Transform shotgunRayPoint;
+}

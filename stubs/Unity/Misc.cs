@@ -50,7 +50,12 @@ namespace UnityEngine.Animations.Rigging
         public Transform target;
     }
 
-    public class ChainIKConstraint : MonoBehaviour
+    public interface IRigConstraint
+    {
+        float weight { get; set; }
+    }
+
+    public class ChainIKConstraint : MonoBehaviour, IRigConstraint
     {
         public ChainIKConstraintData data;
         public float weight { get; set; } = 1f;

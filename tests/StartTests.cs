@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.IO;
-using BepInEx;
-using BepInEx.Logging;
+using CompanyHog.Example;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -14,26 +12,37 @@ namespace CompanyHog.Tests
     public class StartTests
     {
         [Fact]
-        public void StartWithoutBundleLogsWritesConfigAndStops()
+        public void StartLoadsBundlePatchesAndCreatesController()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "companyhog-test-" + Path.GetRandomFileName());
-            Paths.ConfigPath = dir;
-            List<string> log = new List<string>();
-            ManualLogSource.LineWritten += log.Add;
+            var world = new World();
+
+            Assert.Contains("[Info   :CompanyHog] CompanyHog 1.1.5 geladen.", world.Log);
+            foreach (Object asset in new Object[] { Plugin.BikePrefab, Plugin.StandPrefab, Plugin.CanPrefab, Plugin.ScoutPrefab, Plugin.TrailerPrefab, Plugin.IdleClip, Plugin.HighClip, Plugin.RaspClip })
+                Assert.NotNull(asset);
+            Assert.NotNull(GameObject.Find("CompanyHogController").GetComponent<HogController>());
+            Assert.Contains(AccessTools.Method(typeof(Terminal), nameof(Terminal.ParsePlayerSentence)), Harmony.GetAllPatchedMethods());
+            Assert.Contains("AufAbsteigen = B", File.ReadAllText(world.Plugin.Config.ConfigFilePath));
+        }
+
+        // The start stops before patching when the bundle is missing, and when the bike prefab is missing from it.
+        [Theory]
+        [InlineData(null, "[Error  :CompanyHog] AssetBundle nicht gefunden: ")]
+        [InlineData("Assets/CompanyHog/Prefabs/CompanyHogBike.prefab", "[Error  :CompanyHog] Prefab CompanyHogBike fehlt im Bundle.")]
+        public void StartStopsWithoutBundleOrBikePrefab(string dropped, string error)
+        {
+            string bundle = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "companyhog");
+            string text = File.ReadAllText(bundle);
             try
             {
-                // As the loader does it: a manager object and the plug-in component on it.
-                new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+                if (dropped == null) File.Delete(bundle);
+                else File.WriteAllText(bundle, text.Replace("prefab " + dropped, "prefab Assets/Entfernt.prefab"));
+                var world = new World();
+                Assert.Contains(world.Log, l => l.StartsWith(error));
+                Assert.DoesNotContain(world.Log, l => l.Contains("geladen."));
+                Assert.False(Harmony.HasAnyPatches(Plugin.Guid));
+                Assert.Null(GameObject.Find("CompanyHogController"));
             }
-            finally { ManualLogSource.LineWritten -= log.Add; }
-
-            string bundle = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "companyhog");
-            Assert.Contains("[Error  :CompanyHog] AssetBundle nicht gefunden: " + bundle, log);
-            string cfg = File.ReadAllText(Path.Combine(dir, Plugin.Guid + ".cfg"));
-            Assert.Contains("AufAbsteigen = B", cfg);
-            Assert.Contains("Hoechstgeschwindigkeit = 20", cfg);
-            Assert.Empty(Harmony.GetAllPatchedMethods());
-            Assert.Null(Object.FindObjectOfType<HogController>());
+            finally { File.WriteAllText(bundle, text); }
         }
     }
 }

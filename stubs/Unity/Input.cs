@@ -46,8 +46,8 @@ namespace UnityEngine.InputSystem
         public KeyControl wKey => this[Key.W];
         public KeyControl pageUpKey => this[Key.PageUp];
         public KeyControl pageDownKey => this[Key.PageDown];
-        public void Press(Key key) { var k = this[key]; if (!k.m_down) { k.m_down = true; k.m_pressFrame = Time.frameCount; } }
-        public void Release(Key key) { var k = this[key]; if (k.m_down) { k.m_down = false; k.m_releaseFrame = Time.frameCount; } }
+        public void Press(Key key) { var k = this[key]; if (!k.m_down) { k.m_down = true; k.m_pressFrame = Time.frameCount + 1; } }
+        public void Release(Key key) { var k = this[key]; if (k.m_down) { k.m_down = false; k.m_releaseFrame = Time.frameCount + 1; } }
     }
 
     public class InputAction

@@ -1,0 +1,185 @@
+// The game's part, kept small: a ground, the ship, the local player, the terminal, the company desk and
+// the item dropship, the plug-in started as the loader does, and the host actions that the script names.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using GameNetcodeStuff;
+using HarmonyLib;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using ZaldaFen.CompanyHog;
+using Object = UnityEngine.Object;
+
+namespace CompanyHog.Example
+{
+    public class World
+    {
+        public const float Dt = 0.02f;
+        public readonly Plugin Plugin;
+        public readonly PlayerControllerB Player;
+        public readonly StartOfRound Round;
+        public readonly Terminal Terminal;
+        public readonly NetworkManager Net;
+        public readonly SelectableLevel Moon, Company;
+
+        // A fresh world stands for a fresh game process: the patches of an earlier start are taken off first.
+        public readonly List<string> Log = new List<string>();
+        static World current;
+        static World() { ManualLogSource.LineWritten += line => current?.Log.Add(line); }
+
+        public World()
+        {
+            current = this;
+            new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+            Frame.Reset();
+            Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "companyhog-" + Path.GetRandomFileName());
+            // The loader starts the plug-in before the game loads its scene.
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+
+            Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            Net.CustomMessagingManager.Transport = (name, client, bytes, _) => Console.WriteLine("Netz -> " + client + ": " + BitConverter.ToString(bytes).Replace("-", ""));
+            new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            Box("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
+
+            var ship = new GameObject("HangarShip");
+            Box("ShipFloor", ship.transform, new Vector3(0f, 0.05f, -20f), new Vector3(8f, 0.1f, 14f));
+            Box("CatwalkShip", ship.transform, new Vector3(4.6f, 0.3f, -20f), new Vector3(1.2f, 0.1f, 14f));
+            var elevator = new GameObject("ElevatorTransform").transform;
+            elevator.SetParent(ship.transform, false);
+
+            var roundGo = new GameObject("StartOfRound");
+            roundGo.SetActive(false);
+            Round = roundGo.AddComponent<StartOfRound>();
+            Round.elevatorTransform = elevator;
+            Moon = Level("Experimentation");
+            Company = Level("CompanyBuilding");
+            Round.levels = new[] { Moon, Company };
+            Round.currentLevel = Moon;
+            new GameObject("RoundManager").AddComponent<RoundManager>();
+            new GameObject("HUDManager").AddComponent<HUDManager>();
+
+            var playerGo = new GameObject("Player");
+            playerGo.SetActive(false);
+            Player = playerGo.AddComponent<PlayerControllerB>();
+            Player.quickMenuManager = playerGo.AddComponent<QuickMenuManager>();
+            var cam = new GameObject("Camera").AddComponent<Camera>();
+            cam.transform.SetParent(playerGo.transform, false);
+            cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            Player.gameplayCamera = cam;
+            playerGo.AddComponent<BoxCollider>().size = new Vector3(0.5f, 1.8f, 0.5f);
+            playerGo.GetComponent<BoxCollider>().center = new Vector3(0f, 0.9f, 0f);
+            Round.localPlayerController = Player;
+            Round.allPlayerScripts = new[] { Player };
+            playerGo.SetActive(true);
+            roundGo.SetActive(true);
+
+            var termGo = new GameObject("Terminal");
+            termGo.SetActive(false);
+            Terminal = termGo.AddComponent<Terminal>();
+            Terminal.screenText = termGo.AddComponent<TMP_InputField>();
+            Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
+            Terminal.groupCredits = 1000;
+            termGo.SetActive(true);
+
+            Box("CompanyDesk", null, new Vector3(30f, 0.5f, 30f), new Vector3(2f, 1f, 1f)).AddComponent<DepositItemsDesk>();
+            var drop = new GameObject("ItemShip").AddComponent<ItemDropship>();
+            drop.transform.position = new Vector3(-20f, 0f, 10f);
+            Step(Dt);
+        }
+
+        static GameObject Box(string name, Transform parent, Vector3 pos, Vector3 size)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = pos;
+            go.AddComponent<BoxCollider>().size = size;
+            return go;
+        }
+
+        static SelectableLevel Level(string scene)
+        {
+            var l = ScriptableObject.CreateInstance<SelectableLevel>();
+            l.sceneName = scene;
+            return l;
+        }
+
+        public void Step(float seconds)
+        {
+            for (float t = 0f; t < seconds - 1e-4f; t += Dt) Frame.Step(Dt);
+            foreach (var e in Frame.Exceptions) Console.WriteLine("! " + e);
+            Frame.Exceptions.Clear();
+        }
+
+        public void Do(string line)
+        {
+            string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            float F(int i) => float.Parse(w[i], CultureInfo.InvariantCulture);
+            switch (w[0])
+            {
+                case "wait": Step(F(1)); break;
+                case "press": Hold(Enum.Parse<Key>(w[1], true), Dt); break;
+                case "hold": Hold(Enum.Parse<Key>(w[1], true), F(2)); break;
+                case "look": Player.transform.rotation = Quaternion.Euler(0f, F(1), 0f); Player.gameplayCamera.transform.localRotation = Quaternion.Euler(w.Length > 2 ? F(2) : 0f, 0f, 0f); Step(Dt); break;
+                case "goto": Player.TeleportPlayer(new Vector3(F(1), F(2), F(3))); Step(Dt); break;
+                case "config": Configure(w[1], w[2], string.Join(" ", w.Skip(3))); break;
+                case "type": Type(string.Join(" ", w.Skip(1))); break;
+                case "land": Land(Moon); break;
+                case "company": Land(Company); break;
+                case "leave": Round.shipIsLeaving = true; Step(Dt); Round.shipHasLanded = Round.shipIsLeaving = false; Round.inShipPhase = true; Step(Dt); break;
+                default: throw new ArgumentException("unbekannte Aktion: " + w[0]);
+            }
+        }
+
+        void Hold(Key key, float seconds)
+        {
+            Keyboard.current.Press(key);
+            Step(seconds);
+            Keyboard.current.Release(key);
+            Step(Dt);
+        }
+
+        // As the game's config manager would: the changed line is written to the file and the file reread.
+        void Configure(string section, string key, string value)
+        {
+            File.AppendAllLines(Plugin.Config.ConfigFilePath, new[] { "[" + section + "]", key + " = " + value });
+            Plugin.Config.Reload();
+        }
+
+        // The player types at the terminal and presses Enter.
+        void Type(string words)
+        {
+            Terminal.screenText.text += "\n\n" + words;
+            Terminal.textAdded = words.Length;
+            Terminal.OnSubmit();
+            Console.WriteLine(Terminal.screenText.text.Split("\n\n").Last().Trim());
+        }
+
+        void Land(SelectableLevel level)
+        {
+            Round.currentLevel = level;
+            Round.inShipPhase = false;
+            Round.shipHasLanded = true;
+            Step(Dt);
+        }
+
+        public string State()
+        {
+            var p = Player.transform.position;
+            string s = string.Format(CultureInfo.InvariantCulture, "Spieler ({0:F1}, {1:F1}, {2:F1}) Leben {3}{4}", p.x, p.y, p.z, Player.health, Player.isPlayerDead ? " tot" : "");
+            foreach (var b in Object.FindObjectsOfType<HogBike>())
+            {
+                var q = b.transform.position;
+                var rb = b.GetComponent<Rigidbody>();
+                s += string.Format(CultureInfo.InvariantCulture, " | {0} ({1:F1}, {2:F1}, {3:F1}) {4:F1} m/s Leben {5:F0} Tank {6:P0} Motor {7}{8}",
+                    b.name, q.x, q.y, q.z, rb != null ? rb.velocity.magnitude : 0f, b.health, b.fuel, b.engineOn ? "an" : "aus", b.rider != null ? " Fahrer " + b.rider.playerUsername : "");
+            }
+            return s;
+        }
+    }
+}

@@ -74,6 +74,8 @@ namespace CompanyHog.Example
             Player.gameplayCamera = cam;
             playerGo.AddComponent<BoxCollider>().size = new Vector3(0.5f, 1.8f, 0.5f);
             playerGo.GetComponent<BoxCollider>().center = new Vector3(0f, 0.9f, 0f);
+            Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+            Round.allItemsList.itemsList.Add(Flashlight());
             Round.localPlayerController = Player;
             Round.allPlayerScripts = new[] { Player };
             playerGo.SetActive(true);
@@ -85,6 +87,7 @@ namespace CompanyHog.Example
             Terminal.screenText = termGo.AddComponent<TMP_InputField>();
             Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             Terminal.groupCredits = 1000;
+            Terminal.buyableVehicles = new[] { new BuyableVehicle { vehiclePrefab = Cruiser() } };
             termGo.SetActive(true);
 
             Box("CompanyDesk", null, new Vector3(30f, 0.5f, 30f), new Vector3(2f, 1f, 1f)).AddComponent<DepositItemsDesk>();
@@ -100,6 +103,34 @@ namespace CompanyHog.Example
             go.transform.localPosition = pos;
             go.AddComponent<BoxCollider>().size = size;
             return go;
+        }
+
+        // The game's car, as a prefab: its driver seat is the trigger that the add-on copies for its seats.
+        static GameObject Cruiser()
+        {
+            var car = new GameObject("Cruiser");
+            car.SetActive(false);
+            var seat = new GameObject("DriverSeat").AddComponent<InteractTrigger>();
+            seat.transform.SetParent(car.transform, false);
+            seat.hoverTip = "Einsteigen : [E]";
+            seat.holdInteraction = true;
+            seat.timeToHold = 0.5f;
+            seat.animationString = "SA_Sitzen";
+            car.AddComponent<VehicleController>().driverSeatTrigger = seat;
+            return car;
+        }
+
+        static Item Flashlight()
+        {
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.itemName = "Pro-flashlight";
+            var go = new GameObject("FlashlightItem");
+            go.SetActive(false);
+            var bulb = new GameObject("Bulb").AddComponent<Light>();
+            bulb.transform.SetParent(go.transform, false);
+            go.AddComponent<FlashlightItem>().flashlightBulb = bulb;
+            item.spawnPrefab = go;
+            return item;
         }
 
         static SelectableLevel Level(string scene)
@@ -127,6 +158,7 @@ namespace CompanyHog.Example
                 case "hold": Hold(Enum.Parse<Key>(w[1], true), F(2)); break;
                 case "look": Player.transform.rotation = Quaternion.Euler(0f, F(1), 0f); Player.gameplayCamera.transform.localRotation = Quaternion.Euler(w.Length > 2 ? F(2) : 0f, 0f, 0f); Step(Dt); break;
                 case "goto": Player.TeleportPlayer(new Vector3(F(1), F(2), F(3))); Step(Dt); break;
+                case "chat": Player.isTypingChat = !Player.isTypingChat; Step(Dt); break;
                 case "config": Configure(w[1], w[2], string.Join(" ", w.Skip(3))); break;
                 case "type": Type(string.Join(" ", w.Skip(1))); break;
                 case "land": Land(Moon); break;
@@ -168,16 +200,17 @@ namespace CompanyHog.Example
             Step(Dt);
         }
 
+        static string P(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:F1}, {1:F1}, {2:F1})", Math.Round(v.x, 1) + 0.0, Math.Round(v.y, 1) + 0.0, Math.Round(v.z, 1) + 0.0);
+
         public string State()
         {
-            var p = Player.transform.position;
-            string s = string.Format(CultureInfo.InvariantCulture, "Spieler ({0:F1}, {1:F1}, {2:F1}) Leben {3}{4}", p.x, p.y, p.z, Player.health, Player.isPlayerDead ? " tot" : "");
+            string s = "Spieler " + P(Player.transform.position) + " Leben " + Player.health + (Player.isPlayerDead ? " tot" : "");
             foreach (var b in Object.FindObjectsOfType<HogBike>())
             {
-                var q = b.transform.position;
                 var rb = b.GetComponent<Rigidbody>();
-                s += string.Format(CultureInfo.InvariantCulture, " | {0} ({1:F1}, {2:F1}, {3:F1}) {4:F1} m/s Leben {5:F0} Tank {6:P0} Motor {7}{8}",
-                    b.name, q.x, q.y, q.z, rb != null ? rb.velocity.magnitude : 0f, b.health, b.fuel, b.engineOn ? "an" : "aus", b.rider != null ? " Fahrer " + b.rider.playerUsername : "");
+                s += string.Format(CultureInfo.InvariantCulture, " | {0} {1} {2:F1} m/s Leben {3:F0} Tank {4:P0} Motor {5}{6}",
+                    b.name, P(b.transform.position), rb != null ? rb.velocity.magnitude : 0f, b.health, b.fuel, b.engineOn ? "an" : "aus", b.rider != null ? " Fahrer " + b.rider.playerUsername : "");
+                if (b.Trailer != null) s += " Anhaenger " + P(b.Trailer.transform.position);
             }
             return s;
         }

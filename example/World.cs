@@ -45,7 +45,7 @@ namespace CompanyHog.Example
             Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             Net.CustomMessagingManager.Transport = (name, client, bytes, _) => Console.WriteLine("Netz -> " + client + ": " + BitConverter.ToString(bytes).Replace("-", ""));
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
-            Box("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(400f, 1f, 400f));
+            Box("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(2000f, 1f, 2000f));
 
             var ship = new GameObject("HangarShip");
             Box("ShipFloor", ship.transform, new Vector3(0f, 0.05f, -20f), new Vector3(8f, 0.1f, 14f));
@@ -154,10 +154,11 @@ namespace CompanyHog.Example
             switch (w[0])
             {
                 case "wait": Step(F(1)); break;
-                case "press": Hold(Enum.Parse<Key>(w[1], true), Dt); break;
-                case "hold": Hold(Enum.Parse<Key>(w[1], true), F(2)); break;
+                case "press": Hold(w[1], Dt); break;
+                case "hold": Hold(w[1], F(2)); break;
                 case "look": Player.transform.rotation = Quaternion.Euler(0f, F(1), 0f); Player.gameplayCamera.transform.localRotation = Quaternion.Euler(w.Length > 2 ? F(2) : 0f, 0f, 0f); Step(Dt); break;
                 case "goto": Player.TeleportPlayer(new Vector3(F(1), F(2), F(3))); Step(Dt); break;
+                case "interact": Interact(w[1]); break;
                 case "chat": Player.isTypingChat = !Player.isTypingChat; Step(Dt); break;
                 case "config": Configure(w[1], w[2], string.Join(" ", w.Skip(3))); break;
                 case "type": Type(string.Join(" ", w.Skip(1))); break;
@@ -168,11 +169,26 @@ namespace CompanyHog.Example
             }
         }
 
-        void Hold(Key key, float seconds)
+        // The player, within reach, looks at the trigger and presses E (holding it for the trigger's time when it asks for that).
+        void Interact(string name)
         {
-            Keyboard.current.Press(key);
+            var trigger = Object.FindObjectsOfType<InteractTrigger>().Where(t => t.name == name && t.interactable && Vector3.Distance(t.transform.position, Player.transform.position) < 3f)
+                .OrderBy(t => Vector3.Distance(t.transform.position, Player.transform.position)).FirstOrDefault()
+                ?? throw new ArgumentException("kein Feld " + name);
+            Keyboard.current.Press(Key.E);
+            if (trigger.holdInteraction) Step(trigger.timeToHold / trigger.timeToHoldSpeedMultiplier);
+            trigger.Interact(Player.transform);
+            Keyboard.current.Release(Key.E);
+            Step(Dt);
+        }
+
+        // One key or several joined by '+', held together.
+        void Hold(string keys, float seconds)
+        {
+            var all = keys.Split('+').Select(k => Enum.Parse<Key>(k, true)).ToArray();
+            foreach (var k in all) Keyboard.current.Press(k);
             Step(seconds);
-            Keyboard.current.Release(key);
+            foreach (var k in all) Keyboard.current.Release(k);
             Step(Dt);
         }
 
@@ -209,7 +225,7 @@ namespace CompanyHog.Example
             {
                 var rb = b.GetComponent<Rigidbody>();
                 s += string.Format(CultureInfo.InvariantCulture, " | {0} {1} {2:F1} m/s Leben {3:F0} Tank {4:P0} Motor {5}{6}",
-                    b.name, P(b.transform.position), rb != null ? rb.velocity.magnitude : 0f, b.health, b.fuel, b.engineOn ? "an" : "aus", b.rider != null ? " Fahrer " + b.rider.playerUsername : "");
+                    b.name, P(b.transform.position), rb != null ? Vector3.ProjectOnPlane(rb.velocity, Vector3.up).magnitude : 0f, b.health, b.fuel, b.engineOn ? "an" : "aus", b.rider != null ? " Fahrer " + b.rider.playerUsername : "");
                 if (b.Trailer != null) s += " Anhaenger " + P(b.Trailer.transform.position);
             }
             return s;

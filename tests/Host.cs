@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace CompanyHog.Tests
 {
@@ -22,5 +25,18 @@ namespace CompanyHog.Tests
                 return output.Split('\n');
             }
         }
+
+        // The bike's part of the last state line before the given action index (1-based count of "> " lines).
+        public static string Bike(string[] output, int action, string name = "CompanyHog")
+        {
+            int seen = 0, i = 0;
+            for (; i < output.Length && seen <= action; i++) if (output[i].StartsWith("> ")) seen++;
+            string state = output.Take(i).Last(l => l.StartsWith("Spieler"));
+            return state.Split('|').Select(b => b.Trim()).First(b => b.StartsWith(name + " "));
+        }
+
+        public static float Speed(string bike) => float.Parse(Regex.Match(bike, @"([-\d.]+) m/s").Groups[1].Value, CultureInfo.InvariantCulture);
+
+        public static float Z(string bike) => float.Parse(Regex.Match(bike, @"\(([-\d.]+), ([-\d.]+), ([-\d.]+)\)").Groups[3].Value, CultureInfo.InvariantCulture);
     }
 }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    // Format: '#' comments; "prefab <path>" then "  <child/path|.> [Component ...] [size=x,y,z] [pos=x,y,z]" lines; "clip <path> <seconds>".
+    // Format: '#' comments; "prefab <path>" then "  <child/path|.> [Component ...] [size=x,y,z] [center=x,y,z] [pos=x,y,z]" lines; "clip <path> <seconds>".
     public class AssetBundle : Object
     {
         readonly Dictionary<string, List<string>> m_prefabs = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
@@ -69,6 +69,7 @@ namespace UnityEngine
                 foreach (var word in w.Skip(1))
                 {
                     if (word.StartsWith("size=")) (t.GetComponent<BoxCollider>() ?? t.gameObject.AddComponent<BoxCollider>()).size = ParseVec(word.Substring(5));
+                    else if (word.StartsWith("center=")) (t.GetComponent<BoxCollider>() ?? t.gameObject.AddComponent<BoxCollider>()).center = ParseVec(word.Substring(7));
                     else if (word.StartsWith("pos=")) t.localPosition = ParseVec(word.Substring(4));
                     else
                     {

@@ -86,6 +86,12 @@ namespace CompanyHog.Example
             Terminal = termGo.AddComponent<Terminal>();
             Terminal.screenText = termGo.AddComponent<TMP_InputField>();
             Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
+            var store = ScriptableObject.CreateInstance<TerminalKeyword>();
+            store.word = "store";
+            store.specialKeywordResult = ScriptableObject.CreateInstance<TerminalNode>();
+            store.specialKeywordResult.displayText = "Guthaben: [playerCredits]\n\nFahrzeuge:\n* Company Cruiser  //  Preis: $370\n\n";
+            store.specialKeywordResult.clearPreviousText = true;
+            Terminal.terminalNodes.allKeywords = new[] { store };
             Terminal.groupCredits = 1000;
             Terminal.buyableVehicles = new[] { new BuyableVehicle { vehiclePrefab = Cruiser() } };
             termGo.SetActive(true);
@@ -202,10 +208,11 @@ namespace CompanyHog.Example
         // The player types at the terminal and presses Enter.
         void Type(string words)
         {
-            Terminal.screenText.text += "\n\n" + words;
+            string before = Terminal.screenText.text += "\n\n" + words;
             Terminal.textAdded = words.Length;
             Terminal.OnSubmit();
-            Console.WriteLine(Terminal.screenText.text.Split("\n\n").Last().Trim());
+            string after = Terminal.screenText.text;
+            Console.WriteLine((after.StartsWith(before) ? after.Substring(before.Length) : after).Trim());
         }
 
         void Land(SelectableLevel level)

@@ -43,8 +43,13 @@ namespace CompanyHog.Example
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
 
             Net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            // A solo game runs as its own host.
+            Net.IsServer = Net.IsListening = true;
+            Net.ConnectedClientsIds.Add(0);
             Net.CustomMessagingManager.Transport = (name, client, bytes, _) => Console.WriteLine("Netz -> " + client + ": " + BitConverter.ToString(bytes).Replace("-", ""));
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+            // The main menu comes first; the ship's scene loads after it.
+            Step(Dt);
             Box("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(2000f, 1f, 2000f));
 
             var ship = new GameObject("HangarShip");
@@ -76,6 +81,7 @@ namespace CompanyHog.Example
             playerGo.GetComponent<BoxCollider>().center = new Vector3(0f, 0.9f, 0f);
             Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
             Round.allItemsList.itemsList.Add(Flashlight());
+            Round.allItemsList.itemsList.Add(Scrap("V-type engine"));
             Round.localPlayerController = Player;
             Round.allPlayerScripts = new[] { Player };
             playerGo.SetActive(true);
@@ -91,7 +97,7 @@ namespace CompanyHog.Example
             store.specialKeywordResult = ScriptableObject.CreateInstance<TerminalNode>();
             store.specialKeywordResult.displayText = "Guthaben: [playerCredits]\n\nFahrzeuge:\n* Company Cruiser  //  Preis: $370\n\n";
             store.specialKeywordResult.clearPreviousText = true;
-            Terminal.terminalNodes.allKeywords = new[] { store };
+            Terminal.terminalNodes.allKeywords = new[] { store, Word("buy", true), Word("info", true), Word("confirm", false), Word("deny", false) };
             Terminal.groupCredits = 1000;
             Terminal.buyableVehicles = new[] { new BuyableVehicle { vehiclePrefab = Cruiser() } };
             termGo.SetActive(true);
@@ -139,6 +145,28 @@ namespace CompanyHog.Example
             return item;
         }
 
+        static TerminalKeyword Word(string word, bool verb)
+        {
+            var k = ScriptableObject.CreateInstance<TerminalKeyword>();
+            k.word = word;
+            k.isVerb = verb;
+            return k;
+        }
+
+        static Item Scrap(string name)
+        {
+            var item = ScriptableObject.CreateInstance<Item>();
+            item.itemName = name;
+            item.isScrap = true;
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.4f, 0.5f);
+            go.AddComponent<NetworkObject>();
+            go.AddComponent<PhysicsProp>().itemProperties = item;
+            item.spawnPrefab = go;
+            return item;
+        }
+
         static SelectableLevel Level(string scene)
         {
             var l = ScriptableObject.CreateInstance<SelectableLevel>();
@@ -163,8 +191,11 @@ namespace CompanyHog.Example
                 case "press": Hold(w[1], Dt); break;
                 case "hold": Hold(w[1], F(2)); break;
                 case "look": Player.transform.rotation = Quaternion.Euler(0f, F(1), 0f); Player.gameplayCamera.transform.localRotation = Quaternion.Euler(w.Length > 2 ? F(2) : 0f, 0f, 0f); Step(Dt); break;
-                case "goto": Player.TeleportPlayer(new Vector3(F(1), F(2), F(3))); Step(Dt); break;
+                case "goto": Player.TeleportPlayer(w.Length == 4 ? new Vector3(F(1), F(2), F(3)) : Beside(string.Join(" ", w.Skip(1)))); Step(Dt); break;
                 case "interact": Interact(w[1]); break;
+                case "grab": Grab(string.Join(" ", w.Skip(1))); break;
+                case "use": Player.currentlyHeldObjectServer.ItemActivate(true); Step(Dt); break;
+                case "credits": Terminal.groupCredits = (int)F(1); break;
                 case "chat": Player.isTypingChat = !Player.isTypingChat; Step(Dt); break;
                 case "config": Configure(w[1], w[2], string.Join(" ", w.Skip(3))); break;
                 case "type": Type(string.Join(" ", w.Skip(1))); break;
@@ -185,6 +216,30 @@ namespace CompanyHog.Example
             if (trigger.holdInteraction) Step(trigger.timeToHold / trigger.timeToHoldSpeedMultiplier);
             trigger.Interact(Player.transform);
             Keyboard.current.Release(Key.E);
+            Step(Dt);
+        }
+
+        // A spot on the ground 1.5 m to the left of the named object.
+        static Vector3 Beside(string name)
+        {
+            var t = (GameObject.Find(name) ?? throw new ArgumentException("nicht da: " + name)).transform;
+            var p = t.position - t.right * 1.5f;
+            return new Vector3(p.x, 0f, p.z);
+        }
+
+        // The player, within reach, picks up the item into the current slot and holds it.
+        void Grab(string name)
+        {
+            var g = Object.FindObjectsOfType<GrabbableObject>().Where(o => !o.isHeld && o.grabbable && o.itemProperties != null && o.itemProperties.itemName == name
+                    && Vector3.Distance(o.transform.position, Player.transform.position) < 3f)
+                .OrderBy(o => Vector3.Distance(o.transform.position, Player.transform.position)).FirstOrDefault()
+                ?? throw new ArgumentException("nichts zum Aufheben: " + name);
+            Player.ItemSlots[Player.currentItemSlot] = Player.currentlyHeldObjectServer = g;
+            g.playerHeldBy = Player;
+            g.isHeld = true;
+            g.parentObject = Player.transform;
+            g.transform.SetParent(Player.transform, false);
+            g.transform.localPosition = new Vector3(0.3f, 1.2f, 0.4f);
             Step(Dt);
         }
 
@@ -228,6 +283,8 @@ namespace CompanyHog.Example
         public string State()
         {
             string s = "Spieler " + P(Player.transform.position) + " Leben " + Player.health + (Player.isPlayerDead ? " tot" : "");
+            var held = Player.currentlyHeldObjectServer;
+            if (held != null) s += " Hand " + held.itemProperties.itemName + (HogFuelItem.IsPetrol(held) ? " " + HogFuelItem.Content(held).ToString("P0", CultureInfo.InvariantCulture) : "");
             foreach (var b in Object.FindObjectsOfType<HogBike>())
             {
                 var rb = b.GetComponent<Rigidbody>();

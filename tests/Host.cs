@@ -26,14 +26,11 @@ namespace CompanyHog.Tests
             }
         }
 
-        // The bike's part of the last state line before the given action index (1-based count of "> " lines).
-        public static string Bike(string[] output, int action, string name = "CompanyHog")
-        {
-            int seen = 0, i = 0;
-            for (; i < output.Length && seen <= action; i++) if (output[i].StartsWith("> ")) seen++;
-            string state = output.Take(i).Last(l => l.StartsWith("Spieler"));
-            return state.Split('|').Select(b => b.Trim()).First(b => b.StartsWith(name + " "));
-        }
+        // The state line printed after the given action (counted from 1).
+        public static string State(string[] output, int action) => output.Where(l => l.StartsWith("Spieler")).ElementAt(action - 1);
+
+        public static string Bike(string[] output, int action, string name = "CompanyHog") =>
+            State(output, action).Split('|').Select(b => b.Trim()).First(b => b.StartsWith(name + " "));
 
         public static float Speed(string bike) => float.Parse(Regex.Match(bike, @"([-\d.]+) m/s").Groups[1].Value, CultureInfo.InvariantCulture);
 

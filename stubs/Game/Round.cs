@@ -144,6 +144,26 @@ public class ItemDropship : NetworkBehaviour
     public Transform deliverVehiclePoint;
     public Transform[] itemSpawnPositions = new Transform[0];
     public LineRenderer[] ropes = new LineRenderer[0];
+    private float shipTimer;
+    // The game's plain delivery: some seconds after landing, the server drops the terminal's orders as spawned items.
+    private void Update()
+    {
+        StartOfRound round = StartOfRound.Instance;
+        Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
+        if (!IsServer || round == null || terminal == null || !round.shipHasLanded || round.inShipPhase || terminal.orderedItemsFromTerminal.Count == 0) { shipTimer = 0f; return; }
+        shipTimer += Time.deltaTime;
+        if (shipTimer < 10f) return;
+        shipTimer = 0f;
+        for (int i = 0; i < terminal.orderedItemsFromTerminal.Count; i++)
+        {
+            Transform at = itemSpawnPositions.Length > 0 ? itemSpawnPositions[i % itemSpawnPositions.Length] : transform;
+            GameObject go = UnityEngine.Object.Instantiate(terminal.buyableItemsList[terminal.orderedItemsFromTerminal[i]].spawnPrefab, at.position + Vector3.up * 0.5f, Quaternion.identity);
+            go.GetComponent<NetworkObject>()?.Spawn();
+            go.GetComponent<GrabbableObject>()?.FallToGround();
+        }
+        terminal.orderedItemsFromTerminal.Clear();
+        terminal.numberOfItemsInDropship = 0;
+    }
 }
 
 public class DepositItemsDesk : NetworkBehaviour

@@ -196,6 +196,9 @@ namespace CompanyHog.Example
                 case "grab": Grab(string.Join(" ", w.Skip(1))); break;
                 case "use": Player.currentlyHeldObjectServer.ItemActivate(true); Step(Dt); break;
                 case "credits": Terminal.groupCredits = (int)F(1); break;
+                case "jump": Player.Jump_performed(default); Step(Dt); break;
+                case "scroll": Player.ScrollMouse_performed(default); Step(Dt); break;
+                case "enemy": new GameObject("Monster").AddComponent<EnemyAI>().transform.position = new Vector3(F(1), F(2), F(3)); Step(Dt); break;
                 case "chat": Player.isTypingChat = !Player.isTypingChat; Step(Dt); break;
                 case "config": Configure(w[1], w[2], string.Join(" ", w.Skip(3))); break;
                 case "type": Type(string.Join(" ", w.Skip(1))); break;
@@ -285,6 +288,9 @@ namespace CompanyHog.Example
             string s = "Spieler " + P(Player.transform.position) + " Leben " + Player.health + (Player.isPlayerDead ? " tot" : "");
             var held = Player.currentlyHeldObjectServer;
             if (held != null) s += " Hand " + held.itemProperties.itemName + (HogFuelItem.IsPetrol(held) ? " " + HogFuelItem.Content(held).ToString("P0", CultureInfo.InvariantCulture) : "");
+            if (Player.isJumping) s += " springt";
+            s += " Slot " + Player.currentItemSlot;
+            foreach (var e in Object.FindObjectsOfType<EnemyAI>()) s += " | Monster " + P(e.transform.position) + " hoert " + e.lastNoiseLoudness.ToString("F2", CultureInfo.InvariantCulture);
             foreach (var b in Object.FindObjectsOfType<HogBike>())
             {
                 var rb = b.GetComponent<Rigidbody>();

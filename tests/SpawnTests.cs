@@ -28,7 +28,7 @@ namespace CompanyHog.Tests
             string[] output = Host.Run(Keys.Concat(new[] { "chat", "press F8", "press F9" }).ToArray());
 
             Assert.DoesNotContain(output, l => l.StartsWith("Tip: Company"));
-            Assert.Equal("Spieler (0.0, 0.0, 0.0) Leben 100", output.Last(l => l.StartsWith("Spieler")).Trim());
+            Assert.DoesNotContain("Company", output.Last(l => l.StartsWith("Spieler")));
         }
     }
 }

@@ -27,6 +27,7 @@ namespace CompanyHog.Example
         public readonly Terminal Terminal;
         public readonly NetworkManager Net;
         public readonly SelectableLevel Moon, Company;
+        public readonly Transform Ship;
 
         // A fresh world stands for a fresh game process: the patches of an earlier start are taken off first.
         public readonly List<string> Log = new List<string>();
@@ -53,8 +54,10 @@ namespace CompanyHog.Example
             Box("Ground", null, new Vector3(0f, -0.5f, 0f), new Vector3(2000f, 1f, 2000f));
 
             var ship = new GameObject("HangarShip");
-            Box("ShipFloor", ship.transform, new Vector3(0f, 0.05f, -20f), new Vector3(8f, 0.1f, 14f));
-            Box("CatwalkShip", ship.transform, new Vector3(4.6f, 0.3f, -20f), new Vector3(1.2f, 0.1f, 14f));
+            Ship = ship.transform;
+            // The hull's floor reaches the stern at x 13, as the add-on's magnet measures it.
+            Box("ShipFloor", ship.transform, new Vector3(4f, -0.12f, -9f), new Vector3(18f, 0.1f, 12f));
+            Box("CatwalkShip", ship.transform, new Vector3(4f, 0.3f, -15.5f), new Vector3(18f, 0.1f, 1f));
             var elevator = new GameObject("ElevatorTransform").transform;
             elevator.SetParent(ship.transform, false);
 
@@ -204,7 +207,7 @@ namespace CompanyHog.Example
                 case "type": Type(string.Join(" ", w.Skip(1))); break;
                 case "land": Land(Moon); break;
                 case "company": Land(Company); break;
-                case "leave": Round.shipIsLeaving = true; Step(Dt); Round.shipHasLanded = Round.shipIsLeaving = false; Round.inShipPhase = true; Step(Dt); break;
+                case "leave": Round.shipIsLeaving = true; Step(Dt); Ship.position += Vector3.up * 100f; Round.shipHasLanded = Round.shipIsLeaving = false; Round.inShipPhase = true; Step(Dt); break;
                 default: throw new ArgumentException("unbekannte Aktion: " + w[0]);
             }
         }
@@ -276,6 +279,7 @@ namespace CompanyHog.Example
         void Land(SelectableLevel level)
         {
             Round.currentLevel = level;
+            Ship.position = Vector3.zero;
             Round.inShipPhase = false;
             Round.shipHasLanded = true;
             Step(Dt);

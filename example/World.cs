@@ -29,11 +29,11 @@ namespace CompanyHog.Example
         public readonly SelectableLevel Moon, Company;
         public readonly Transform Ship;
 
-        // A fresh world stands for a fresh game process: the patches of an earlier start are taken off first.
         public readonly List<string> Log = new List<string>();
         static World current;
         static World() { ManualLogSource.LineWritten += line => current?.Log.Add(line); }
 
+        // A fresh world stands for a fresh game process: the patches of an earlier start are taken off first.
         public World()
         {
             current = this;
@@ -80,8 +80,9 @@ namespace CompanyHog.Example
             cam.transform.SetParent(playerGo.transform, false);
             cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             Player.gameplayCamera = cam;
-            playerGo.AddComponent<BoxCollider>().size = new Vector3(0.5f, 1.8f, 0.5f);
-            playerGo.GetComponent<BoxCollider>().center = new Vector3(0f, 0.9f, 0f);
+            var body = playerGo.AddComponent<BoxCollider>();
+            body.size = new Vector3(0.5f, 1.8f, 0.5f);
+            body.center = new Vector3(0f, 0.9f, 0f);
             Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
             Round.allItemsList.itemsList.Add(Flashlight());
             Round.allItemsList.itemsList.Add(Scrap("V-type engine"));
@@ -215,15 +216,18 @@ namespace CompanyHog.Example
         // The player, within reach, looks at the trigger and presses E (holding it for the trigger's time when it asks for that).
         void Interact(string name)
         {
-            var trigger = Object.FindObjectsOfType<InteractTrigger>().Where(t => t.name == name && t.interactable && Vector3.Distance(t.transform.position, Player.transform.position) < 3f)
-                .OrderBy(t => Vector3.Distance(t.transform.position, Player.transform.position)).FirstOrDefault()
-                ?? throw new ArgumentException("kein Feld " + name);
+            var trigger = InReach<InteractTrigger>(t => t.name == name && t.interactable) ?? throw new ArgumentException("kein Feld " + name);
             Keyboard.current.Press(Key.E);
             if (trigger.holdInteraction) Step(trigger.timeToHold / trigger.timeToHoldSpeedMultiplier);
             trigger.Interact(Player.transform);
             Keyboard.current.Release(Key.E);
             Step(Dt);
         }
+
+        // The nearest live object of the kind that matches, within the player's reach of 3 m, or null.
+        T InReach<T>(Func<T, bool> match) where T : Component =>
+            Object.FindObjectsOfType<T>().Where(c => match(c) && Vector3.Distance(c.transform.position, Player.transform.position) < 3f)
+                .OrderBy(c => Vector3.Distance(c.transform.position, Player.transform.position)).FirstOrDefault();
 
         // A spot on the ground 1.5 m to the left of the named object.
         static Vector3 Beside(string name)
@@ -236,9 +240,7 @@ namespace CompanyHog.Example
         // The player, within reach, picks up the item into the current slot and holds it.
         void Grab(string name)
         {
-            var g = Object.FindObjectsOfType<GrabbableObject>().Where(o => !o.isHeld && o.grabbable && o.itemProperties != null && o.itemProperties.itemName == name
-                    && Vector3.Distance(o.transform.position, Player.transform.position) < 3f)
-                .OrderBy(o => Vector3.Distance(o.transform.position, Player.transform.position)).FirstOrDefault()
+            var g = InReach<GrabbableObject>(o => !o.isHeld && o.grabbable && o.itemProperties != null && o.itemProperties.itemName == name)
                 ?? throw new ArgumentException("nichts zum Aufheben: " + name);
             Player.ItemSlots[Player.currentItemSlot] = Player.currentlyHeldObjectServer = g;
             g.playerHeldBy = Player;

@@ -5,13 +5,11 @@ namespace CompanyHog.Tests
 {
     public class MagnetTests
     {
-        // A Hog parked 4 m behind the ship's stern (x 13), the player at the lever.
-        static readonly string[] Parked = { "config Tasten MotorradAbstellen F8", "config Tasten ScoutAbstellen F9", "land", "goto 20 0 -9", "look -90", "press F8" };
-
         [Fact]
         public void LeverPullsANearBikeOntoItsDockItFliesWithTheShipAndIsReleased()
         {
-            string[] output = Run(Parked[0], Parked[2], Parked[3], Parked[4], Parked[5], "goto 11 0 -4.4", "interact HogMagnetTrigger", "wait 3", "leave", "land", "interact HogMagnetTrigger", "wait 2");
+            // A Hog parked 4 m behind the ship's stern (x 13), then the player at the lever.
+            string[] output = Run("config Tasten MotorradAbstellen F8", "land", "goto 20 0 -9", "look -90", "press F8", "goto 11 0 -4.4", "interact HogMagnetTrigger", "wait 3", "leave", "land", "interact HogMagnetTrigger", "wait 2");
 
             Assert.Contains("CompanyHog (17.0, 0.3, -9.0)", Bike(output, 6));
             Assert.Contains("CompanyHog (11.9, 0.1, -9.0)", Bike(output, 8));
@@ -24,7 +22,7 @@ namespace CompanyHog.Tests
         [Fact]
         public void FarBikeIsLeftAlone()
         {
-            string[] output = Run(Parked[1], Parked[2], "goto 50 0 -9", Parked[4], "press F9", "goto 11 0 -4.4", "interact HogMagnetTrigger", "wait 3");
+            string[] output = Run("config Tasten ScoutAbstellen F9", "land", "goto 50 0 -9", "look -90", "press F9", "goto 11 0 -4.4", "interact HogMagnetTrigger", "wait 3");
 
             Assert.Contains(output, l => l.StartsWith("Tip: Magnet an - Kein Motorrad in Reichweite (15 m)."));
             Assert.Contains("CompanyScout (47.0, ", Bike(output, 8, "CompanyScout"));

@@ -22,7 +22,7 @@ namespace CompanyHog.Example
     {
         public const float Dt = 0.02f;
         public readonly Plugin Plugin;
-        public readonly PlayerControllerB Player;
+        public readonly PlayerControllerB Player, Mate;
         public readonly StartOfRound Round;
         public readonly Terminal Terminal;
         public readonly NetworkManager Net;
@@ -72,23 +72,18 @@ namespace CompanyHog.Example
             new GameObject("RoundManager").AddComponent<RoundManager>();
             new GameObject("HUDManager").AddComponent<HUDManager>();
 
-            var playerGo = new GameObject("Player");
-            playerGo.SetActive(false);
-            Player = playerGo.AddComponent<PlayerControllerB>();
-            Player.quickMenuManager = playerGo.AddComponent<QuickMenuManager>();
-            var cam = new GameObject("Camera").AddComponent<Camera>();
-            cam.transform.SetParent(playerGo.transform, false);
-            cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-            Player.gameplayCamera = cam;
-            var body = playerGo.AddComponent<BoxCollider>();
-            body.size = new Vector3(0.5f, 1.8f, 0.5f);
-            body.center = new Vector3(0f, 0.9f, 0f);
+            Player = NewPlayer("Player", Vector3.zero);
+            // A second player, out of the way until an action calls him.
+            Mate = NewPlayer("Mate", new Vector3(-60f, 0f, -60f));
+            Mate.playerUsername = "Mitspieler";
+            Mate.playerClientId = 1;
             Round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
             Round.allItemsList.itemsList.Add(Flashlight());
             Round.allItemsList.itemsList.Add(Scrap("V-type engine"));
             Round.localPlayerController = Player;
-            Round.allPlayerScripts = new[] { Player };
-            playerGo.SetActive(true);
+            Round.allPlayerScripts = new[] { Player, Mate };
+            Player.gameObject.SetActive(true);
+            Mate.gameObject.SetActive(true);
             roundGo.SetActive(true);
 
             var termGo = new GameObject("Terminal");
@@ -110,6 +105,24 @@ namespace CompanyHog.Example
             var drop = new GameObject("ItemShip").AddComponent<ItemDropship>();
             drop.transform.position = new Vector3(-20f, 0f, 10f);
             Step(Dt);
+        }
+
+        // A player with his camera at eye height and a body that bikes and rays meet; he wakes when the round has him.
+        static PlayerControllerB NewPlayer(string name, Vector3 pos)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = pos;
+            var p = go.AddComponent<PlayerControllerB>();
+            p.quickMenuManager = go.AddComponent<QuickMenuManager>();
+            var cam = new GameObject("Camera").AddComponent<Camera>();
+            cam.transform.SetParent(go.transform, false);
+            cam.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            p.gameplayCamera = cam;
+            var body = go.AddComponent<BoxCollider>();
+            body.size = new Vector3(0.5f, 1.8f, 0.5f);
+            body.center = new Vector3(0f, 0.9f, 0f);
+            return p;
         }
 
         static GameObject Box(string name, Transform parent, Vector3 pos, Vector3 size)
@@ -195,6 +208,7 @@ namespace CompanyHog.Example
                 case "press": Hold(w[1], Dt); break;
                 case "hold": Hold(w[1], F(2)); break;
                 case "look": Player.transform.rotation = Quaternion.Euler(0f, F(1), 0f); Player.gameplayCamera.transform.localRotation = Quaternion.Euler(w.Length > 2 ? F(2) : 0f, 0f, 0f); Step(Dt); break;
+                case "mate": Mate.TeleportPlayer(new Vector3(F(1), F(2), F(3))); Step(Dt); break;
                 case "goto": Player.TeleportPlayer(w.Length == 4 ? new Vector3(F(1), F(2), F(3)) : Beside(string.Join(" ", w.Skip(1)))); Step(Dt); break;
                 case "interact": Interact(w[1]); break;
                 case "grab": Grab(string.Join(" ", w.Skip(1))); break;
@@ -296,6 +310,7 @@ namespace CompanyHog.Example
             if (held != null) s += " Hand " + held.itemProperties.itemName + (HogFuelItem.IsPetrol(held) ? " " + HogFuelItem.Content(held).ToString("P0", CultureInfo.InvariantCulture) : "");
             if (Player.isJumping) s += " springt";
             s += " Slot " + Player.currentItemSlot;
+            s += " | Mitspieler " + P(Mate.transform.position) + " Leben " + Mate.health + (Mate.isPlayerDead ? " tot" : "");
             foreach (var e in Object.FindObjectsOfType<EnemyAI>()) s += " | Monster " + P(e.transform.position) + " hoert " + e.lastNoiseLoudness.ToString("F2", CultureInfo.InvariantCulture);
             foreach (var b in Object.FindObjectsOfType<HogBike>())
             {

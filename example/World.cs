@@ -175,8 +175,11 @@ namespace CompanyHog.Example
             var item = ScriptableObject.CreateInstance<Item>();
             item.itemName = name;
             item.isScrap = true;
+            // The prefab is active, as the game's are, under a holder that is not: its copies come out live.
+            var holder = new GameObject("Prefab");
+            holder.SetActive(false);
             var go = new GameObject(name);
-            go.SetActive(false);
+            go.transform.SetParent(holder.transform, false);
             go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.4f, 0.5f);
             go.AddComponent<NetworkObject>();
             go.AddComponent<PhysicsProp>().itemProperties = item;
@@ -217,6 +220,10 @@ namespace CompanyHog.Example
                 case "jump": Player.Jump_performed(default); Step(Dt); break;
                 case "scroll": Player.ScrollMouse_performed(default); Step(Dt); break;
                 case "enemy": new GameObject("Monster").AddComponent<EnemyAI>().transform.position = new Vector3(F(1), F(2), F(3)); Step(Dt); break;
+                case "hit": ((IHittable)(InReach<MonoBehaviour>(c => c is IHittable) ?? throw new ArgumentException("nichts zum Schlagen"))).Hit((int)F(1), Player.transform.forward, Player, true); Step(Dt); break;
+                case "wall": Wall(F(1), F(2)); break;
+                case "drop": (InReach<HogBike>(b => true) ?? throw new ArgumentException("kein Motorrad")).transform.position += Vector3.up * F(1); Step(Dt); break;
+                case "mine": Landmine.SpawnExplosion(new Vector3(F(1), F(2), F(3)), true, 5.7f, 6f); Step(Dt); break;
                 case "chat": Player.isTypingChat = !Player.isTypingChat; Step(Dt); break;
                 case "config": Configure(w[1], w[2], string.Join(" ", w.Skip(3))); break;
                 case "type": Type(string.Join(" ", w.Skip(1))); break;
@@ -262,6 +269,15 @@ namespace CompanyHog.Example
             g.parentObject = Player.transform;
             g.transform.SetParent(Player.transform, false);
             g.transform.localPosition = new Vector3(0.3f, 1.2f, 0.4f);
+            Step(Dt);
+        }
+
+        // A wall, 10 m wide and 1 m thick, stands the given metres ahead of the player and across his way.
+        void Wall(float ahead, float height)
+        {
+            var fwd = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up).normalized;
+            var p = Player.transform.position + fwd * ahead;
+            Box("Wall", null, new Vector3(p.x, height / 2f, p.z), new Vector3(10f, height, 1f)).transform.rotation = Quaternion.LookRotation(fwd);
             Step(Dt);
         }
 
@@ -319,6 +335,7 @@ namespace CompanyHog.Example
                     b.name, P(b.transform.position), rb != null ? Vector3.ProjectOnPlane(rb.velocity, Vector3.up).magnitude : 0f, b.health, b.fuel, b.engineOn ? "an" : "aus", b.rider != null ? " Fahrer " + b.rider.playerUsername : "");
                 if (b.Trailer != null) s += " Anhaenger " + P(b.Trailer.transform.position);
             }
+            foreach (var g in Object.FindObjectsOfType<GrabbableObject>()) if (g.itemProperties != null && g.itemProperties.isScrap) s += " | " + g.itemProperties.itemName + " " + P(g.transform.position) + " Wert " + g.scrapValue;
             return s;
         }
     }

@@ -90,8 +90,13 @@ public class GrabbableObject : NetworkBehaviour
         fallTime = 0f;
         startFallingPosition = transform.localPosition;
         Vector3 pos = fallPosition == default ? transform.position : fallPosition;
-        if (Physics.Raycast(pos + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 80f, ~0, QueryTriggerInteraction.Ignore))
+        // The game's ray leaves the items' own layer out, so an item does not land on itself.
+        foreach (RaycastHit hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 80f, ~0, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.transform.IsChildOf(transform)) continue;
             pos = hit.point + Vector3.up * (itemProperties != null ? itemProperties.verticalOffset : 0f);
+            break;
+        }
         transform.position = pos;
         targetFloorPosition = transform.localPosition;
         fallTime = 1f;

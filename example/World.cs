@@ -22,7 +22,8 @@ namespace CompanyHog.Example
     {
         public const float Dt = 0.02f;
         public readonly Plugin Plugin;
-        public readonly PlayerControllerB Player, Mate;
+        public PlayerControllerB Player;
+        public readonly PlayerControllerB Mate;
         public readonly StartOfRound Round;
         public readonly Terminal Terminal;
         public readonly NetworkManager Net;
@@ -157,7 +158,9 @@ namespace CompanyHog.Example
             go.SetActive(false);
             var bulb = new GameObject("Bulb").AddComponent<Light>();
             bulb.transform.SetParent(go.transform, false);
-            go.AddComponent<FlashlightItem>().flashlightBulb = bulb;
+            var fl = go.AddComponent<FlashlightItem>();
+            fl.flashlightBulb = bulb;
+            fl.itemProperties = item;
             item.spawnPrefab = go;
             return item;
         }
@@ -208,10 +211,12 @@ namespace CompanyHog.Example
                 case "press": Hold(w[1], Dt); break;
                 case "hold": Hold(w[1], F(2)); break;
                 case "look": Player.transform.rotation = Quaternion.Euler(0f, F(1), 0f); Player.gameplayCamera.transform.localRotation = Quaternion.Euler(w.Length > 2 ? F(2) : 0f, 0f, 0f); Step(Dt); break;
+                case "mate" when char.IsLetter(w[1][0]): AsMate(string.Join(" ", w.Skip(1))); break;
                 case "mate": Mate.TeleportPlayer(new Vector3(F(1), F(2), F(3))); Step(Dt); break;
                 case "goto": Player.TeleportPlayer(w.Length == 4 ? new Vector3(F(1), F(2), F(3)) : Beside(string.Join(" ", w.Skip(1)))); Step(Dt); break;
                 case "interact": Interact(w[1]); break;
                 case "grab": Grab(string.Join(" ", w.Skip(1))); break;
+                case "give": Give(string.Join(" ", w.Skip(1))); break;
                 case "use": Player.currentlyHeldObjectServer.ItemActivate(true); Step(Dt); break;
                 case "credits": Terminal.groupCredits = (int)F(1); break;
                 case "jump": Player.Jump_performed(default); Step(Dt); break;
@@ -225,6 +230,15 @@ namespace CompanyHog.Example
                 case "leave": Round.shipIsLeaving = true; Step(Dt); Ship.position += Vector3.up * 100f; Round.shipHasLanded = Round.shipIsLeaving = false; Round.inShipPhase = true; Step(Dt); break;
                 default: throw new ArgumentException("unbekannte Aktion: " + w[0]);
             }
+        }
+
+        // The second player acts on his own machine, where he is the local player: a frame there first, then the action.
+        void AsMate(string action)
+        {
+            var me = Player;
+            Round.localPlayerController = Player = Mate;
+            try { Step(Dt); Do(action); }
+            finally { Round.localPlayerController = Player = me; }
         }
 
         // The player, within reach, looks at the trigger and presses E (holding it for the trigger's time when it asks for that).
@@ -256,6 +270,22 @@ namespace CompanyHog.Example
         {
             var g = InReach<GrabbableObject>(o => !o.isHeld && o.grabbable && o.itemProperties != null && o.itemProperties.itemName == name)
                 ?? throw new ArgumentException("nichts zum Aufheben: " + name);
+            Take(g);
+        }
+
+        // A fresh item of the game's list, spawned as the server does, into the player's hand.
+        void Give(string name)
+        {
+            var item = Round.allItemsList.itemsList.FirstOrDefault(i => i.itemName == name) ?? throw new ArgumentException("kein Item " + name);
+            var go = Object.Instantiate(item.spawnPrefab);
+            go.SetActive(true);
+            go.GetComponent<NetworkObject>()?.Spawn();
+            Take(go.GetComponent<GrabbableObject>());
+        }
+
+        // The item goes into the current slot, in the player's hand.
+        void Take(GrabbableObject g)
+        {
             Player.ItemSlots[Player.currentItemSlot] = Player.currentlyHeldObjectServer = g;
             g.playerHeldBy = Player;
             g.isHeld = true;
@@ -310,14 +340,15 @@ namespace CompanyHog.Example
             if (held != null) s += " Hand " + held.itemProperties.itemName + (HogFuelItem.IsPetrol(held) ? " " + HogFuelItem.Content(held).ToString("P0", CultureInfo.InvariantCulture) : "");
             if (Player.isJumping) s += " springt";
             s += " Slot " + Player.currentItemSlot;
-            s += " | Mitspieler " + P(Mate.transform.position) + " Leben " + Mate.health + (Mate.isPlayerDead ? " tot" : "");
+            s += " | Mitspieler " + P(Mate.transform.position) + " Leben " + Mate.health + (Mate.isPlayerDead ? " tot" : "") + (Mate.disableMoveInput ? " sitzt" : "");
             foreach (var e in Object.FindObjectsOfType<EnemyAI>()) s += " | Monster " + P(e.transform.position) + " hoert " + e.lastNoiseLoudness.ToString("F2", CultureInfo.InvariantCulture);
             foreach (var b in Object.FindObjectsOfType<HogBike>())
             {
                 var rb = b.GetComponent<Rigidbody>();
                 s += string.Format(CultureInfo.InvariantCulture, " | {0} {1} {2:F1} m/s Leben {3:F0} Tank {4:P0} Motor {5}{6}",
                     b.name, P(b.transform.position), rb != null ? Vector3.ProjectOnPlane(rb.velocity, Vector3.up).magnitude : 0f, b.health, b.fuel, b.engineOn ? "an" : "aus", b.rider != null ? " Fahrer " + b.rider.playerUsername : "");
-                if (b.Trailer != null) s += " Anhaenger " + P(b.Trailer.transform.position);
+                if (b.passenger != null) s += " Sozius " + b.passenger.playerUsername;
+                if (b.Trailer != null) s += " Anhaenger " + P(b.Trailer.transform.position) + " Achse " + P(b.Trailer.transform.Find("Axle").position);
             }
             return s;
         }

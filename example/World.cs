@@ -48,7 +48,7 @@ namespace CompanyHog.Example
             // A solo game runs as its own host.
             Net.IsServer = Net.IsListening = true;
             Net.ConnectedClientsIds.Add(0);
-            Net.CustomMessagingManager.Transport = (name, client, bytes, _) => Console.WriteLine("Netz -> " + client + ": " + BitConverter.ToString(bytes).Replace("-", ""));
+            Net.CustomMessagingManager.Transport = (name, client, bytes, _) => Console.WriteLine("Netz -> " + client + ": " + Convert.ToHexString(bytes) + (bytes.Length > 2 ? " (Nachricht " + bytes[2] + ")" : ""));
             new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
             // The main menu comes first; the ship's scene loads after it.
             Step(Dt);
@@ -234,6 +234,8 @@ namespace CompanyHog.Example
                 case "type": Type(string.Join(" ", w.Skip(1))); break;
                 case "land": Land(Moon); break;
                 case "company": Land(Company); break;
+                case "host": Net.ConnectedClientsIds.AddRange(new ulong[] { 2, 3 }); Step(Dt); break;
+                case "peer": Net.CustomMessagingManager.Receive("ZaldaFen.CompanyHog.Net", ulong.Parse(w[1]), Convert.FromHexString(w[2])); Step(Dt); break;
                 case "leave": Round.shipIsLeaving = true; Step(Dt); Ship.position += Vector3.up * 100f; Round.shipHasLanded = Round.shipIsLeaving = false; Round.inShipPhase = true; Step(Dt); break;
                 default: throw new ArgumentException("unbekannte Aktion: " + w[0]);
             }

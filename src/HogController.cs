@@ -47,8 +47,8 @@ namespace ZaldaFen.CompanyHog
             var r = StartOfRound.Instance;
             bool playing = r != null && r.currentLevel != null && r.currentLevel.sceneName == "CompanyBuilding" && !r.inShipPhase && Plugin.StandPrefab != null;
             // Outside a company-building round, or without a stand prefab, the stand is destroyed
-            // and HogStand's hidden lists are cleared.
-            if (!playing) { if (stand != null) Destroy(stand); stand = null; HogStand.hiddenR.Clear(); HogStand.hiddenC.Clear(); return; }
+            // and the container it hid is shown again.
+            if (!playing) { if (stand != null) Destroy(stand); stand = null; HogStand.RestoreHidden(); return; }
             if (stand != null) return;
             // Searches for the desk at most every 0.25 s until the stand exists. A failed build
             // waits 5 s before retrying.

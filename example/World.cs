@@ -29,6 +29,7 @@ namespace CompanyHog.Example
         public readonly NetworkManager Net;
         public readonly SelectableLevel Moon, Company;
         public readonly Transform Ship;
+        public readonly GameObject Container;
 
         public readonly List<string> Log = new List<string>();
         static World current;
@@ -103,6 +104,11 @@ namespace CompanyHog.Example
             termGo.SetActive(true);
 
             Box("CompanyDesk", null, new Vector3(30f, 0.5f, 30f), new Vector3(2f, 1f, 1f)).AddComponent<DepositItemsDesk>();
+            // A cargo container 6 m behind the desk, as the company's yard has them.
+            Container = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            Container.name = "ShippingContainer";
+            Container.transform.position = new Vector3(30f, 1.3f, 36f);
+            Container.transform.localScale = new Vector3(6.06f, 2.59f, 2.44f);
             var drop = new GameObject("ItemShip").AddComponent<ItemDropship>();
             drop.transform.position = new Vector3(-20f, 0f, 10f);
             Step(Dt);
@@ -367,6 +373,7 @@ namespace CompanyHog.Example
                 if (b.Trailer != null) s += " Anhaenger " + P(b.Trailer.transform.position) + " Achse " + P(b.Trailer.transform.Find("Axle").position);
             }
             foreach (var g in Object.FindObjectsOfType<GrabbableObject>()) if (g.itemProperties != null && g.itemProperties.isScrap) s += " | " + g.itemProperties.itemName + " " + P(g.transform.position) + " Wert " + g.scrapValue;
+            s += " | Credits " + Terminal.groupCredits + (Container.GetComponent<Renderer>().enabled ? "" : " Container versteckt");
             return s;
         }
     }

@@ -227,6 +227,7 @@ namespace CompanyHog.Example
                 case "enemy": new GameObject("Monster").AddComponent<EnemyAI>().transform.position = new Vector3(F(1), F(2), F(3)); Step(Dt); break;
                 case "hit": ((IHittable)(InReach<MonoBehaviour>(c => c is IHittable) ?? throw new ArgumentException("nichts zum Schlagen"))).Hit((int)F(1), Player.transform.forward, Player, true); Step(Dt); break;
                 case "wall": Wall(F(1), F(2)); break;
+                case "ramp": Ramp(F(1), F(2)); break;
                 case "drop": (InReach<HogBike>(b => true) ?? throw new ArgumentException("kein Motorrad")).transform.position += Vector3.up * F(1); Step(Dt); break;
                 case "mine": Landmine.SpawnExplosion(new Vector3(F(1), F(2), F(3)), true, 5.7f, 6f); Step(Dt); break;
                 case "chat": Player.isTypingChat = !Player.isTypingChat; Step(Dt); break;
@@ -310,6 +311,16 @@ namespace CompanyHog.Example
             var fwd = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up).normalized;
             var p = Player.transform.position + fwd * ahead;
             Box("Wall", null, new Vector3(p.x, height / 2f, p.z), new Vector3(10f, height, 1f)).transform.rotation = Quaternion.LookRotation(fwd);
+            Step(Dt);
+        }
+
+        // A ramp 10 m wide and 10 m long that rises at the given angle, starting on the ground D m ahead of the player.
+        void Ramp(float ahead, float degrees)
+        {
+            var fwd = Vector3.ProjectOnPlane(Player.transform.forward, Vector3.up).normalized;
+            var rot = Quaternion.LookRotation(fwd) * Quaternion.Euler(-degrees, 0f, 0f);
+            var p = Player.transform.position + fwd * ahead + rot * new Vector3(0f, -0.5f, 5f);
+            Box("Ramp", null, p, new Vector3(10f, 1f, 10f)).transform.rotation = rot;
             Step(Dt);
         }
 

@@ -53,5 +53,18 @@ namespace CompanyHog.Tests
             Assert.Contains(output, l => l.StartsWith("Tip: Motor ueberhitzt!"));
             Assert.Contains("Leben 80", Bike(output, 11));
         }
+
+        [Fact]
+        public void ASlopeSteeperThanMaxClimbLocksTheClimbAndRollsTheBikeBack()
+        {
+            // A 25° ramp from the player's feet; the Hog spawns 3 m ahead, above it, and lands on it facing uphill.
+            static string[] OnRamp(int maxClimb) => Run("config Tasten MotorradAbstellen F8", "config Physik MaxSteigungGrad " + maxClimb, "land", "ramp 0 25",
+                "goto 0 2 0", "press F8", "wait 1", "interact HogSeatTrigger", "hold W 1", "hold W 1");
+            string[] steep = OnRamp(15), climbable = OnRamp(39);
+
+            Assert.Contains(steep, l => l.StartsWith("Tip: Zu steil"));
+            Assert.DoesNotContain(climbable, l => l.StartsWith("Tip: Zu steil"));
+            Assert.True(Z(Bike(steep, 10)) < Z(Bike(climbable, 10)) - 0.3f);
+        }
     }
 }

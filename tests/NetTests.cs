@@ -33,7 +33,7 @@ namespace CompanyHog.Tests
         }
 
         [Fact]
-        public void HostAppliesDamageFromClient2ToItsBikeAndRelaysItToClient3()
+        public void HostAppliesDamageFromClient2ToItsBikeRelaysItToClient3AndForwardsBlowsOnRemoteBikes()
         {
             // Message 6 from client 2: 20 damage (halved for a Hog) for the host's first bike, id 0x40000001.
             string damage = "1100" + "06" + "0200000000000000" + "01000040" + "0000A041";
@@ -43,6 +43,11 @@ namespace CompanyHog.Tests
             Assert.Contains("Leben 90", Bike(output, 6));
             Assert.Equal(new[] { damage }, Sent(output, 3, 6));
             Assert.Empty(Sent(output, 2, 6));
+
+            // A blow on client 2's bike (0x40020001, spawned 3 m ahead) is not applied here but sent on as 20 damage.
+            string[] blow = Run("host", "land", "peer 2 2A0001020000000000000001000240000000000000000000000040400000000000000000000000000000803F", "wait 1", "goto CompanyHog", "hit 2");
+            Assert.Equal("1100060000000000000000010002400000A041", Sent(blow, 2, 6).Single());
+            Assert.Contains("Leben 100", Bike(blow, 6));
         }
 
         [Fact]

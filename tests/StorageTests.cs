@@ -61,5 +61,17 @@ namespace CompanyHog.Tests
             Assert.Contains("Hand V-type engine", State(output, 27));
             Assert.DoesNotContain("Hand", State(output, 25));
         }
+
+        [Fact]
+        public void ScoutKeepsThePetrolCanInItsSideBagAndGivesItBack()
+        {
+            string[] output = Run("config Tasten ScoutAbstellen F9", "land", "press F9", "wait 0.5", "give Petroleum Gallone", "goto 0.8 0 2.4",
+                "interact ScoutGallonenTasche", "grab Petroleum Gallone", "wait 1", "interact ScoutGallonenTasche", "grab Petroleum Gallone");
+
+            Assert.Contains(output, l => l.StartsWith("Tip: Seitentasche - Gallone verstaut (100 %)."));
+            Assert.DoesNotContain("Hand", State(output, 7));
+            Assert.Single(output, l => l.StartsWith("! nichts zum Aufheben: Petroleum Gallone"));   // stowed, it is no item to pick up
+            Assert.Contains("Hand Petroleum Gallone 100 %", State(output, 11));
+        }
     }
 }

@@ -389,6 +389,7 @@ namespace ZaldaFen.CompanyHog
         /// </summary>
         internal void NetDismounted()
         {
+            if (remoteRider != null) IgnorePass(remoteRider, false);   // alter Mitfahrer kollidiert wieder normal
             remoteRider = null;
             if (seatTrigger != null) seatTrigger.interactable = !wrecked && !attached;
         }

@@ -51,6 +51,17 @@ namespace CompanyHog.Tests
         }
 
         [Fact]
+        public void ARemoteRiderWhoGotOffBlocksTheBikeAgain()
+        {
+            // Client 2's bike 3 m ahead; the second player (client id 1) gets on and off it, then stands in its way.
+            string[] output = Run("host", "land", "peer 2 2A0001020000000000000001000240000000000000000000000040400000000000000000000000000000803F", "wait 1",
+                "peer 2 1100030200000000000000010002400100000000", "peer 2 0D000402000000000000000100024000", "mate 0 0 12",
+                "config Motor KickstartErfolgProzent 100", "goto CompanyHog", "interact HogSeatTrigger", "press K", "wait 2", "hold W 4");
+
+            Assert.InRange(Z(Bike(output, 13)), 9f, 11.5f);
+        }
+
+        [Fact]
         public void ShortOrUnknownMessagesAreIgnored()
         {
             string[] output = Run("host", "land",

@@ -1117,13 +1117,13 @@ namespace ZaldaFen.CompanyHog
                 if (afterShot >= 0f) { afterShot += dt; if (afterShot > 4f) { afterShot = -1f; angerStage = 0; } }
                 if (angerStage == 0) angerTarget = null;
             }
+            }
 
             // Senden, wenn sich die Wut geaendert hat
             if (angerStage != sentStage || angerTarget != sentTarget || pendingSay != null)
             {
                 if (angerStage != 4) HogNet.SendRobot(angerStage, angerTarget, pendingSay);
                 sentStage = angerStage; sentTarget = angerTarget; pendingSay = null;
-            }
             }
 
             }

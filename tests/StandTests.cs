@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 using static CompanyHog.Tests.Host;
 
@@ -40,14 +41,16 @@ namespace CompanyHog.Tests
         {
             string[] kicked = Run("config Shop AusstellungsstueckStartChance 0", "company", "wait 1", "goto AusstellungsMotorrad", "interact HogSeatTrigger",
                 "press K", "wait 1", "press K", "wait 2", "wait 2");
-            string[] stolen = Run("config Shop AusstellungsstueckStartChance 100", "company", "wait 1", "goto AusstellungsMotorrad", "interact HogSeatTrigger",
+            string[] stolen = Run("host", "config Shop AusstellungsstueckStartChance 100", "company", "wait 1", "goto AusstellungsMotorrad", "interact HogSeatTrigger",
                 "press K", "wait 2");
 
             // Sitting alone, the robot would shoot only after 10.4 s; two kicks bring that to about 4.4 s.
             Assert.Contains("Leben 100", State(kicked, 9).Split('|')[0]);
             Assert.Contains("Leben 0 tot", State(kicked, 10).Split('|')[0]);
             Assert.Contains(stolen, l => l.Contains("[Shop] Ausstellungs-Motorrad geklaut!"));
-            Assert.Contains("Leben 0 tot", State(stolen, 7).Split('|')[0]);
+            Assert.Contains("Leben 0 tot", State(stolen, 8).Split('|')[0]);
+            // The other players hear the robot's stage 3 and its cry before the shot.
+            Assert.Contains(stolen, l => Regex.IsMatch(l, "^Netz -> 2: \\w{4}0F0{16}03000000000000001544494542"));
         }
     }
 }

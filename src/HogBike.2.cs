@@ -698,9 +698,19 @@ public partial class HogBike : MonoBehaviour, IHittable
         if (snapToGround && instance != null)
         {
             int mask = instance.collidersAndRoomMaskAndDefault;
-            if (Physics.Raycast(transform.position + Vector3.up * 1.5f, Vector3.down, out RaycastHit hit, 40f, mask, QueryTriggerInteraction.Ignore) && !hit.collider.transform.IsChildOf(transform))
+            float best = float.MaxValue;
+            Vector3 ground = Vector3.zero;
+            foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 1.5f, Vector3.down, 40f, mask, QueryTriggerInteraction.Ignore))
             {
-                transform.position = hit.point + Vector3.up * 0.15f;
+                if (hit.distance < best && !hit.collider.transform.IsChildOf(transform))
+                {
+                    best = hit.distance;
+                    ground = hit.point;
+                }
+            }
+            if (best < float.MaxValue)
+            {
+                transform.position = ground + Vector3.up * 0.15f;
             }
         }
         rb.isKinematic = false;

@@ -211,7 +211,7 @@ public partial class HogBike : MonoBehaviour, IHittable
                 // leaves the shared assets alone; only the slots named Headlight are kept.
                 var real = mr.materials;
                 for (int i = 0; i < real.Length; i++)
-                    if (mats[i] != null && mats[i].name.StartsWith("Headlight")) headMats.Add(real[i]);
+                    if (mats[i] != null && (mats[i].name == "Headlight" || mats[i].name.StartsWith("Headlight ") || mats[i].name.StartsWith("Headlight."))) headMats.Add(real[i]);
             }
             Plugin.Log.LogInfo($"[Licht] Scheinwerfer-Glas: {headMats.Count} Material(e)");
         }

@@ -558,7 +558,7 @@ namespace ZaldaFen.CompanyHog
                         // ends.
                         bool clip = next.magnitude > 0.98f;
                         if (clip) next = ClipToCircle(prev, next, 0.98f);
-                        CrackSeg(prev, next, w, gpos, up, right, glassR, axisW, par, verts, tris);
+                        CrackSeg(prev, next, w, gpos, right, up, glassR, axisW, par, verts, tris);
                         // 30% of unclipped steps sprout a thinner side branch 0.5–1 rad off the
                         // arm.
                         if (!clip && rfn() < 0.30f)
@@ -567,7 +567,7 @@ namespace ZaldaFen.CompanyHog
                             Vector2 d2 = new Vector2(Mathf.Cos(ang2), Mathf.Sin(ang2)) * (0.08f + 0.10f * rfn());
                             Vector2 next2 = next + d2;
                             if (next2.magnitude > 0.98f) next2 = ClipToCircle(next, next2, 0.98f);
-                            CrackSeg(next, next2, w * 0.6f, gpos, up, right, glassR, axisW, par, verts, tris);
+                            CrackSeg(next, next2, w * 0.6f, gpos, right, up, glassR, axisW, par, verts, tris);
                         }
                         // Width starts at 0.0264 and narrows by 15% per step, but never below
                         // 0.0099.

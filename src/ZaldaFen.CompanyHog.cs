@@ -174,7 +174,7 @@ namespace ZaldaFen.CompanyHog
                 {
                     // Swaps the Cruiser name for Company Hog, sets the price from Price, and
                     // inserts the copy right after the Cruiser line.
-                    string text2 = Regex.Replace(text.Replace("Company Cruiser", "Company Hog").Replace("Cruiser", "Company Hog"), "\\$\\s*\\d+", "$" + HogShop.Price);
+                    string text2 = Regex.Replace(text.Replace("Company Cruiser", "Company Hog").Replace("Cruiser", "Company Hog"), "\\$\\s*\\d+", "$$" + HogShop.Price);
                     __result = __result.Insert(num2, "\n" + text2);
                 }
             }

@@ -323,7 +323,12 @@ public class HogDelivery : MonoBehaviour
     }
 
     /// <summary>
-    /// Clears Busy however the object is destroyed.
+    /// Clears Busy and removes the unparented bike model, if not yet released, however the object
+    /// is destroyed.
     /// </summary>
-    private void OnDestroy() => Busy = false;
+    private void OnDestroy()
+    {
+        Busy = false;
+        if (bikeVis != null) Destroy(bikeVis);
+    }
 }

@@ -539,9 +539,9 @@ namespace ZaldaFen.CompanyHog
             Transform seg = new GameObject("Segmente").transform;
             seg.SetParent(root, false);
             seg.localScale = new Vector3(s, s, 1f);
-            // The background depth is divided by s so it sits 0.0005 world units behind the
-            // segments regardless of scale.
-            Quad(seg, Vector2.zero, new Vector2(6.25f, 2.9f), bgMat, 0.0005f / s);
+            // The depth axis is not scaled by s, so the background sits 0.0005 units behind the
+            // segments whatever the width.
+            Quad(seg, Vector2.zero, new Vector2(6.25f, 2.9f), bgMat, 0.0005f);
             Renderer[] res = new Renderer[21];
             float left0 = -2.325f;
             for (int d = 0; d < 3; d++)

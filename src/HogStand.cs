@@ -269,9 +269,10 @@ namespace ZaldaFen.CompanyHog
                 Vector3 p = desksPos + toShip * 10f;
                 int mask = so.collidersAndRoomMaskAndDefault;
                 // Casts down from 3 m above a point 10 m from the desk toward the ship, over 15 m.
-                // It takes the first returned hit that is not on the ship. With no such hit, p
-                // stays at the desk's height.
+                // It takes the nearest hit that is not on the ship. With no such hit, p stays at
+                // the desk's height.
                 var hits = UnityEngine.Physics.RaycastAll(p + Vector3.up * 3f, Vector3.down, 15f, mask, QueryTriggerInteraction.Ignore);
+                System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
                 foreach (var h in hits)
                 {
                     if (shipT == null || !h.collider.transform.IsChildOf(shipT)) { p = h.point; break; }

@@ -1747,9 +1747,9 @@ namespace ZaldaFen.CompanyHog
             // Without a Terminal there is no credit balance, so nothing is bought.
             if (term == null) return;
 
-            // Only one of each model is allowed. For the Hog, a delivery still pending also counts
-            // as owned.
-            if (HogBike.Owns(scout) || (!scout && HogShop.PendingDeliveries > 0))
+            // Only one of each model is allowed. For the Hog, a delivery still pending or in flight
+            // also counts as owned.
+            if (HogBike.Owns(scout) || (!scout && (HogShop.PendingDeliveries > 0 || HogDelivery.Busy)))
             {
                 HogController.Tip("Schon vorhanden", $"Ihr habt schon einen {name}. Mehr als einen gibt es nicht.");
                 return;

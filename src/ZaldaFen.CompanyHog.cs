@@ -97,7 +97,7 @@ namespace ZaldaFen.CompanyHog
                 if (text3.StartsWith("c"))
                 {
                     int price = HogShop.Price;
-                    if (HogBike.Owns(false) || HogShop.PendingDeliveries > 0)
+                    if (HogBike.Owns(false) || HogShop.PendingDeliveries > 0 || HogDelivery.Busy)
                     {
                         __result = HogShop.Node("Ihr habt schon einen Company Hog. Mehr als einen gibt es nicht.\n\n");
                         return false;

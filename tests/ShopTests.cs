@@ -35,12 +35,15 @@ namespace CompanyHog.Tests
         [Fact]
         public void LandingBringsTheOrderedHogByDropship()
         {
-            string[] output = Run("type hog", "type confirm", "land", "wait 19", "wait 2", "wait 12");
+            string[] output = Run("type hog", "type confirm", "land", "wait 19", "wait 2", "type hog", "type confirm", "wait 12");
 
             Assert.Contains(output, l => l.StartsWith("Tip: Lieferung - Das Lieferschiff mit deinem Motorrad kommt in ca. 20 Sekunden"));
             Assert.DoesNotContain("Lieferschiff im Anflug", Screen(output, "wait 19"));
             Assert.Contains("Lieferschiff im Anflug", Screen(output, "wait 2"));
-            Assert.Contains("CompanyHog (-20.0, 0.0, 10.0) 0.0 m/s", Bike(output, 6));
+            // While the dropship is on its way, a second Hog cannot be bought.
+            Assert.Contains("Ihr habt schon einen Company Hog. Mehr als einen gibt es nicht.", output);
+            Assert.Contains("Credits 630", State(output, 7));
+            Assert.Contains("CompanyHog (-20.0, 0.0, 10.0) 0.0 m/s", Bike(output, 8));
             Assert.DoesNotContain(output, l => l.StartsWith("! "));
         }
     }

@@ -657,8 +657,8 @@ public partial class HogBike : MonoBehaviour, IHittable
     }
 
     /// <summary>
-    /// Forces the rider off, then stores the current interpolation setting so Detach can restore
-    /// it. Parenting keeps the world pose. The seat is disabled so no one can mount while the bike
+    /// Forces the rider off and stops the bike, then stores the current interpolation setting so
+    /// Detach can restore it. Parenting keeps the world pose. The seat is disabled so no one can mount while the bike
     /// is carried. A second call does nothing.
     /// </summary>
     internal void AttachTo(Transform ship)
@@ -674,6 +674,7 @@ public partial class HogBike : MonoBehaviour, IHittable
             rb.interpolation = RigidbodyInterpolation.None;
             transform.SetParent(ship, true);
             attached = true;
+            speed = 0f;
             if (seatTrigger != null)
             {
                 seatTrigger.interactable = false;

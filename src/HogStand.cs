@@ -1050,6 +1050,8 @@ namespace ZaldaFen.CompanyHog
         private void UpdateAnger()
         {
             float dt = Time.deltaTime;
+            // A display bike stolen on another machine is no display here either.
+            if (displayBike != null && !displayBike.display) displayBike = null;
             // Wer auf dem Ausstellungsstueck sitzt, macht den Filialleiter wuetend
             var qrRider = displayBike != null ? displayBike.rider : null;
             bool qrRiderNow = qrRider != null && !qrRider.isPlayerDead;

@@ -52,5 +52,17 @@ namespace CompanyHog.Tests
             // The other players hear the robot's stage 3 and its cry before the shot.
             Assert.Contains(stolen, l => Regex.IsMatch(l, "^Netz -> 2: \\w{4}0F0{16}03000000000000001544494542"));
         }
+
+        [Fact]
+        public void ABikeStolenOnAnotherMachineIsNoLongerGuarded()
+        {
+            // Client 2 reports the theft of the display bike; the player here then sits on it.
+            string[] output = Run("host", "config Shop AusstellungsstueckStartChance 0", "company", "wait 1", "peer 2 0D0008020000000000000001000240",
+                "goto AusstellungsMotorrad", "interact HogSeatTrigger", "wait 12");
+
+            Assert.Contains(output, l => l.Contains("[Shop] Ausstellungs-Motorrad geklaut!"));
+            Assert.Contains("Fahrer Player", Bike(output, 8, "AusstellungsMotorrad"));
+            Assert.DoesNotContain(output, l => l.StartsWith("Tip: Filialleiter"));
+        }
     }
 }

@@ -440,8 +440,9 @@ public partial class HogBike : MonoBehaviour, IHittable
     {
         // Logged before the checks, so rejected attempts appear too.
         Plugin.Log.LogInfo($"[Benzin] Tanken gestartet (Tank {(fuel * 100f):0} %)");
-        // A refuel already running (refuelT at or above 0) or a wrecked bike ignores the request.
-        if (refuelT >= 0f || wrecked) return;
+        // A refuel already running (refuelT at or above 0), a wrecked bike or one that the ship
+        // carries (its refuel would never run) ignores the request.
+        if (refuelT >= 0f || wrecked || attached) return;
         float have = HogFuelItem.Content(can), room = 1f - fuel;
         if (room < 0.02f) { HogController.Tip("Tank ist voll", string.Empty); return; }
         if (have <= 0.005f) { HogController.Tip("Gallone ist leer", string.Empty); return; }

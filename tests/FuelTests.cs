@@ -27,6 +27,18 @@ namespace CompanyHog.Tests
         }
 
         [Fact]
+        public void ABikeOnTheMagnetDockIsNotRefuelled()
+        {
+            string[] output = Run("config Tasten MotorradAbstellen F8", "config Benzin VollerTankMinuten 0.05", "config Motor KickstartErfolgProzent 100", "land",
+                "goto 20 0 -9", "look 0", "press F8", "goto CompanyHog", "interact HogSeatTrigger", "press K", "wait 8", "press K", "look -90", "hold E 1",
+                "goto 11 0 -4.4", "interact HogMagnetTrigger", "wait 3", "goto CompanyHog", "give Petroleum Gallone", "use");
+
+            // The refuel could never run on the carried bike, so it is not announced.
+            Assert.Contains("CompanyHog (11.9, 0.1, -9.0)", Bike(output, 20));
+            Assert.DoesNotContain(output, l => l.StartsWith("Tip: Tanken"));
+        }
+
+        [Fact]
         public void CanRefusedByTheTerminalWithTooFewCredits()
         {
             string[] output = Run("credits 50", "type buy petroleum", "type confirm");

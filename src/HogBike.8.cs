@@ -351,6 +351,10 @@ namespace ZaldaFen.CompanyHog
             // Seeds the network targets with the current pose so RemoteUpdate doesn't snap towards
             // stale values.
             if (netT < 0f) { netPos = transform.position; netRot = transform.rotation; netT = Time.time; }
+            // UpdateFuel no longer runs here, so a seat collider it switched off for a held can is
+            // switched on again.
+            var sc = seatTrigger != null ? seatTrigger.GetComponent<Collider>() : null;
+            if (sc != null) sc.enabled = true;
         }
 
         /// <summary>

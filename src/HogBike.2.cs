@@ -658,8 +658,8 @@ public partial class HogBike : MonoBehaviour, IHittable
 
     /// <summary>
     /// Forces the rider off and stops the bike, then stores the current interpolation setting so
-    /// Detach can restore it. Parenting keeps the world pose. The seat is disabled so no one can mount while the bike
-    /// is carried. A second call does nothing.
+    /// Detach can restore it. Parenting keeps the world pose. The seat is disabled so no one can
+    /// mount while the bike is carried. A second call does nothing.
     /// </summary>
     internal void AttachTo(Transform ship)
     {
@@ -683,9 +683,9 @@ public partial class HogBike : MonoBehaviour, IHittable
     }
 
     /// <summary>
-    /// Unparents the bike with its world pose kept. It can snap to the ground 0.15 above the first
-    /// hit of a ray cast from 1.5 above it down to 40; hits on the bike's own colliders are skipped
-    /// so it does not land on itself. Carry, pull and parking state is then reset and the seat is
+    /// Unparents the bike with its world pose kept. It can snap to the ground 0.15 above the
+    /// nearest hit of a ray cast from 1.5 above it down to 40; GroundBelow skips the bike's own
+    /// colliders and players, so it does not land on itself or on a body. Carry, pull and parking state is then reset and the seat is
     /// enabled again.
     /// </summary>
     internal void Detach(bool snapToGround)
@@ -698,18 +698,7 @@ public partial class HogBike : MonoBehaviour, IHittable
         StartOfRound instance = StartOfRound.Instance;
         if (snapToGround && instance != null)
         {
-            int mask = instance.collidersAndRoomMaskAndDefault;
-            float best = float.MaxValue;
-            Vector3 ground = Vector3.zero;
-            foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 1.5f, Vector3.down, 40f, mask, QueryTriggerInteraction.Ignore))
-            {
-                if (hit.distance < best && !hit.collider.transform.IsChildOf(transform))
-                {
-                    best = hit.distance;
-                    ground = hit.point;
-                }
-            }
-            if (best < float.MaxValue)
+            if (GroundBelow(transform.position + Vector3.up * 1.5f, 40f, out Vector3 ground))
             {
                 transform.position = ground + Vector3.up * 0.15f;
             }

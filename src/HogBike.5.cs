@@ -205,14 +205,16 @@ public partial class HogBike : MonoBehaviour, IHittable
                 var mats = mr.sharedMaterials;
                 bool has = false;
                 foreach (var m in mats)
-                    if (m != null && (m.name == "Headlight" || m.name.StartsWith("Headlight ") || m.name.StartsWith("Headlight."))) has = true;
+                    if (IsHeadlight(m)) has = true;
                 if (!has) continue;
                 // Reading materials gives this renderer its own instances, so changing emission
                 // leaves the shared assets alone; only the slots named Headlight are kept.
                 var real = mr.materials;
                 for (int i = 0; i < real.Length; i++)
-                    if (mats[i] != null && (mats[i].name == "Headlight" || mats[i].name.StartsWith("Headlight ") || mats[i].name.StartsWith("Headlight."))) headMats.Add(real[i]);
+                    if (IsHeadlight(mats[i])) headMats.Add(real[i]);
             }
+            // A slot counts when its material is named Headlight, alone or followed by a space or dot.
+            static bool IsHeadlight(Material m) => m != null && (m.name == "Headlight" || m.name.StartsWith("Headlight ") || m.name.StartsWith("Headlight."));
             Plugin.Log.LogInfo($"[Licht] Scheinwerfer-Glas: {headMats.Count} Material(e)");
         }
         if (headMats.Count == 0) return;

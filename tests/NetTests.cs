@@ -14,6 +14,9 @@ namespace CompanyHog.Tests
         // The same message as client 2 sends it: after the length and the id, the sender reads 2.
         static string From2(string hex) => hex.Substring(0, 6) + "0200000000000000" + hex.Substring(22);
 
+        // Client 2 spawns its bike 0x40020001 3 m ahead of the player.
+        const string Client2Bike = "peer 2 2A0001020000000000000001000240000000000000000000000040400000000000000000000000000000803F";
+
         [Fact]
         public void OwnSpawnAndStateReadBackIntoARemoteBike()
         {
@@ -44,8 +47,8 @@ namespace CompanyHog.Tests
             Assert.Equal(new[] { damage }, Sent(output, 3, 6));
             Assert.Empty(Sent(output, 2, 6));
 
-            // A blow on client 2's bike (0x40020001, spawned 3 m ahead) is not applied here but sent on as 20 damage.
-            string[] blow = Run("host", "land", "peer 2 2A0001020000000000000001000240000000000000000000000040400000000000000000000000000000803F", "wait 1", "goto CompanyHog", "hit 2");
+            // A blow on client 2's bike is not applied here but sent on as 20 damage.
+            string[] blow = Run("host", "land", Client2Bike, "wait 1", "goto CompanyHog", "hit 2");
             Assert.Equal("1100060000000000000000010002400000A041", Sent(blow, 2, 6).Single());
             Assert.Contains("Leben 100", Bike(blow, 6));
         }
@@ -54,7 +57,7 @@ namespace CompanyHog.Tests
         public void ARemoteRiderWhoGotOffBlocksTheBikeAgain()
         {
             // Client 2's bike 3 m ahead; the second player (client id 1) gets on and off it, then stands in its way.
-            string[] output = Run("host", "land", "peer 2 2A0001020000000000000001000240000000000000000000000040400000000000000000000000000000803F", "wait 1",
+            string[] output = Run("host", "land", Client2Bike, "wait 1",
                 "peer 2 1100030200000000000000010002400100000000", "peer 2 0D000402000000000000000100024000", "mate 0 0 12",
                 "config Motor KickstartErfolgProzent 100", "goto CompanyHog", "interact HogSeatTrigger", "press K", "wait 2", "hold W 4");
 

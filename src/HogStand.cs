@@ -190,7 +190,7 @@ namespace ZaldaFen.CompanyHog
         /// <summary>
         /// Stays null when no Scout prefab is configured; UpdateTip and FitTrigger check for that.
         /// </summary>
-        private InteractTrigger trig2;                         // Scout-Klingel
+        private InteractTrigger scoutTrig;                     // Scout-Klingel
 
         /// <summary>Legt den Stand am Desk an die Stelle des naechstgelegenen (bevorzugt blauen) Frachtcontainers.</summary>
         internal static GameObject Place(DepositItemsDesk desk)
@@ -202,7 +202,7 @@ namespace ZaldaFen.CompanyHog
             Transform shipT = so.elevatorTransform;
 
             // --- Container suchen: blaue Container werden bevorzugt ---
-            Collider shipCol = null;
+            Collider containerCol = null;
             // Best score found so far. The score is the distance to the desk, minus a bonus for
             // blue containers.
             float best = float.MaxValue;
@@ -212,7 +212,7 @@ namespace ZaldaFen.CompanyHog
             float bl = 0, bw = 0, bh = 0;
             // Collected once and reused for the blue test of every candidate and for hiding
             // renderers later.
-            var allRoots = UnityEngine.Object.FindObjectsOfType<Renderer>();
+            var allRenderers = UnityEngine.Object.FindObjectsOfType<Renderer>();
             int considered = 0;
             // Only solid colliders within 90 m of the desk that are not part of the ship are
             // considered.
@@ -236,7 +236,7 @@ namespace ZaldaFen.CompanyHog
                 if (!string.IsNullOrEmpty(prefer) && !string.Equals(col.name, prefer, StringComparison.OrdinalIgnoreCase))
                     continue;
                 // Blaue Container werden bevorzugt
-                bool blue = BlueAt(allRoots, bottom + tu * (H * 0.5f), tl, tw, tu, L, W, H);
+                bool blue = BlueAt(allRenderers, bottom + tu * (H * 0.5f), tl, tw, tu, L, W, H);
                 // Blue candidates get 60 m off their distance. Example: a blue container 70 m away
                 // scores 10 and beats a plain one 20 m away.
                 float dist = Vector3.Distance(bottom, desksPos) - (blue ? 60f : 0f);
@@ -244,7 +244,7 @@ namespace ZaldaFen.CompanyHog
                 if (considered++ < 40)
                     Plugin.Log.LogInfo($"[Shop] Kandidat '{col.name}' {L:F1}x{W:F1}x{H:F1} blau={blue} Name={namedC} Abstand={Vector3.Distance(bottom, desksPos):F0}");
                 // On equal scores, the earlier candidate stays.
-                if (dist < best) { best = dist; shipCol = col; bTL = tl; bTW = tw; bTU = tu; bBottom = bottom; bl = L; bw = W; bh = H; }
+                if (dist < best) { best = dist; containerCol = col; bTL = tl; bTW = tw; bTU = tu; bBottom = bottom; bl = L; bw = W; bh = H; }
             }
 
             // Instantiated at the origin with identity rotation. Fit relies on that when it reads
@@ -252,14 +252,14 @@ namespace ZaldaFen.CompanyHog
             GameObject stand = UnityEngine.Object.Instantiate(Plugin.StandPrefab, Vector3.zero, Quaternion.identity);
             stand.name = "CompanyHogShop";
 
-            if (shipCol != null)
+            if (containerCol != null)
             {
                 // Richtung zum Desk entscheidet, wo Breite und Tiefe liegen
                 Vector3 toD = Vector3.ProjectOnPlane(desksPos - bBottom, Vector3.up);
                 if (Vector3.Dot(bTW, toD) < 0) bTW = -bTW;
                 Fit(stand, bTL, -bTW, bTU, bBottom, bl, bw, bh);
-                Hide(allRoots, shipCol, bBottom, bTL, bTW, bTU, bl, bw, bh);
-                Plugin.Log.LogInfo($"[Shop] Container '{shipCol.name}' ersetzt ({bl:F1}x{bw:F1}x{bh:F1} m) bei {bBottom}");
+                Hide(allRenderers, containerCol, bBottom, bTL, bTW, bTU, bl, bw, bh);
+                Plugin.Log.LogInfo($"[Shop] Container '{containerCol.name}' ersetzt ({bl:F1}x{bw:F1}x{bh:F1} m) bei {bBottom}");
             }
             else
             {
@@ -421,14 +421,14 @@ namespace ZaldaFen.CompanyHog
             // are the marker offsets in prefab space.
             Vector3 o = mMin.position;
             Vector3 vL = mLong.position - o, vW = mWide.position - o, vT = mTop.position - o;
-            float m0 = vL.magnitude, m1 = vW.magnitude, m2 = vT.magnitude;
-            Vector3 eL = vL / m0, eW = vW / m1, eU = vT / m2;
+            float lenL = vL.magnitude, lenW = vW.magnitude, lenU = vT.magnitude;
+            Vector3 eL = vL / lenL, eW = vW / lenW, eU = vT / lenU;
 
             // je Achse auf Meter strecken
             Vector3 s = Vector3.one;
-            SetAxis(ref s, eL, L / m0);
-            SetAxis(ref s, eW, W / m1);
-            SetAxis(ref s, eU, H / m2);
+            SetAxis(ref s, eL, L / lenL);
+            SetAxis(ref s, eW, W / lenW);
+            SetAxis(ref s, eU, H / lenU);
 
             // Ziel- und Quell-Dreibein muessen gleiche Haendigkeit haben
             float det = Vector3.Dot(Vector3.Cross(eL, eW), eU) * Vector3.Dot(Vector3.Cross(TL, TWback), TU);
@@ -442,7 +442,7 @@ namespace ZaldaFen.CompanyHog
             Quaternion R = Quaternion.LookRotation(MapDir(Vector3.forward), MapDir(Vector3.up));
 
             // Mitte der Grundflaeche (Mitte L x Mitte W x Boden) muss auf bottom liegen
-            Vector3 rightMark = o + vL * 0.5f + vW * 0.5f;
+            Vector3 floorCenter = o + vL * 0.5f + vW * 0.5f;
             Transform propsT = FindDeep(t, "ShopProps");
             Transform signT = FindDeep(t, "ShopSign");
             // World rotation and scale of props and sign are stored before detaching them, so the
@@ -464,17 +464,17 @@ namespace ZaldaFen.CompanyHog
             t.rotation = R;
             // The centre of the prefab floor is scaled and rotated the way the root will be, then
             // subtracted, which puts that point exactly on the container's bottom centre.
-            t.position = bottom - R * (Vector3.Scale(s, rightMark));
+            t.position = bottom - R * (Vector3.Scale(s, floorCenter));
 
             // Props und Schild behalten ihre Weltgroesse und werden neu angehaengt.
-            float wallSetback = 0.06f * (W / m1);    // Kabinette eine Handbreit von der Wand weg
-            float ceilingDrop = 0.12f * (H / m2);    // ... und angehoben
+            float wallSetback = 0.06f * (W / lenW);    // Kabinette eine Handbreit von der Wand weg
+            float floorLift = 0.12f * (H / lenU);      // ... und angehoben
             if (propsT != null)
             {
                 propsT.SetParent(t, true);
                 propsT.rotation = R * propsR;
-                // Props go against the back wall (away from the desk), raised by ceilingDrop.
-                propsT.position = bottom + (TWback * (W * 0.5f - wallSetback)) + (TU * ceilingDrop);
+                // Props go against the back wall (away from the desk), raised by floorLift.
+                propsT.position = bottom + (TWback * (W * 0.5f - wallSetback)) + (TU * floorLift);
                 SetWorldScale(propsT, propsS);
             }
             if (signT != null)
@@ -483,8 +483,8 @@ namespace ZaldaFen.CompanyHog
                 signT.rotation = R * signR;
                 signT.position = bottom + TU * H;    // Schild zentriert UEBER dem ganzen Container
                 // The sign grows with the container's length ratio, limited to 1–3. Example: L /
-                // m0 = 2 doubles it; a ratio of 6.7 is capped at 3.
-                SetWorldScale(signT, signS * Mathf.Clamp(L / m0, 1f, 3f));
+                // lenL = 2 doubles it; a ratio of 6.7 is capped at 3.
+                SetWorldScale(signT, signS * Mathf.Clamp(L / lenL, 1f, 3f));
             }
 
             // Spawnpunkt vor dem Container + Blickrichtung passend zum Stellplatz
@@ -692,18 +692,18 @@ namespace ZaldaFen.CompanyHog
                 box.size = new Vector3(0.55f, 1.7f, 0.7f);
                 // The clone keeps the hold and cooldown settings, but its events are replaced
                 // again so it does not also fire the Hog listener it copied.
-                var go2 = Instantiate(go, transform);
-                go2.name = "ScoutBuyTrigger";
+                var scoutGo = Instantiate(go, transform);
+                scoutGo.name = "ScoutBuyTrigger";
                 go.transform.position += sideways * 0.29f;
-                go2.transform.position = go.transform.position - sideways * 0.58f;
-                trig2 = go2.GetComponent<InteractTrigger>();
-                trig2.onInteract = new InteractEvent();
-                trig2.onInteractEarly = new InteractEvent();
-                trig2.onStopInteract = new InteractEvent();
-                trig2.onCancelAnimation = new InteractEvent();
-                trig2.onInteractEarlyOtherClients = new InteractEvent();
-                trig2.holdingInteractEvent = new InteractEventFloat();
-                trig2.onInteract.AddListener(pl =>
+                scoutGo.transform.position = go.transform.position - sideways * 0.58f;
+                scoutTrig = scoutGo.GetComponent<InteractTrigger>();
+                scoutTrig.onInteract = new InteractEvent();
+                scoutTrig.onInteractEarly = new InteractEvent();
+                scoutTrig.onStopInteract = new InteractEvent();
+                scoutTrig.onCancelAnimation = new InteractEvent();
+                scoutTrig.onInteractEarlyOtherClients = new InteractEvent();
+                scoutTrig.holdingInteractEvent = new InteractEventFloat();
+                scoutTrig.onInteract.AddListener(pl =>
                 {
                     if (pl != null && pl == HogController.LocalPlayer()) { RingBell(true); Buy(pl, true); }
                 });
@@ -715,7 +715,7 @@ namespace ZaldaFen.CompanyHog
             {
                 BuildBells(buyPoint.position, dir);
                 FitTrigger(go, bellRootHog, false);
-                if (trig2 != null) FitTrigger(trig2.gameObject, bellRootScout, true);
+                if (scoutTrig != null) FitTrigger(scoutTrig.gameObject, bellRootScout, true);
             }
             catch (Exception e) { Plugin.Log.LogError("[Shop] Klingeln: " + e); }
             // Sets the hover texts right away instead of waiting for the first Update.
@@ -1053,9 +1053,9 @@ namespace ZaldaFen.CompanyHog
             // A display bike stolen on another machine is no display here either.
             if (displayBike != null && !displayBike.display) displayBike = null;
             // Wer auf dem Ausstellungsstueck sitzt, macht den Filialleiter wuetend
-            var qrRider = displayBike != null ? displayBike.rider : null;
-            bool qrRiderNow = qrRider != null && !qrRider.isPlayerDead;
-            bool aborting = qrRiderNow || thief != null;
+            var displayRider = displayBike != null ? displayBike.rider : null;
+            bool displayRiderNow = displayRider != null && !displayRider.isPlayerDead;
+            bool aborting = displayRiderNow || thief != null;
             if (aborting) netDriven = false;
 
             if (netDriven) { /* Zustand vom Host in NetRobot */ }
@@ -1077,7 +1077,7 @@ namespace ZaldaFen.CompanyHog
                     // ends the hunt for this player.
                     if (anger >= 9f + 1.4f) { angerStage = 4; Shoot(thief); thief = null; }
                 }
-                else if (angerStage == 3 && !qrRiderNow)
+                else if (angerStage == 3 && !displayRiderNow)
                 {
                     // Once the thief leaves range at stage 3 and nobody sits on the display, the
                     // robot calms down. thief stays set, so coming back starts the hunt again.
@@ -1094,16 +1094,16 @@ namespace ZaldaFen.CompanyHog
             // A continuous sit on the display bike escalates on the anger clock. The first warning
             // comes at once, the last warning at 5 s, the gun goes up at 9 s, and the shot is
             // fired at 10.4 s.
-            if (qrRiderNow)
+            if (displayRiderNow)
             {
-                angerTarget = qrRider;
+                angerTarget = displayRider;
                 // A rider arriving while calm starts the clock at 0.
                 if (anger < 0f) { anger = 0f; angerStage = 0; }
                 anger += dt;
                 if (angerStage == 0) { angerStage = 1; Say("Hey! Runter von meinem Ausstellungsstueck!", 0.8f); }
                 if (angerStage == 1 && anger >= 5f) { angerStage = 2; Say("LETZTE WARNUNG! Sofort absteigen!", 0.65f); }
                 if (angerStage == 2 && anger >= 9f) { angerStage = 3; Say("Ich hab dich gewarnt ...", 0.5f); }
-                if (angerStage == 3 && anger >= 9f + 1.4f) { angerStage = 4; Shoot(qrRider); }
+                if (angerStage == 3 && anger >= 9f + 1.4f) { angerStage = 4; Shoot(displayRider); }
             }
             else
             {
@@ -1271,10 +1271,10 @@ namespace ZaldaFen.CompanyHog
             // Turns from a steeply lowered barrel (front minus 1.2 up) toward the target as u goes
             // from 0 to 1.
             Vector3 aimDir = Vector3.Slerp((dir - Vector3.up * 1.2f).normalized, (aimPt - pivot).normalized, u);
-            Quaternion inv = Quaternion.LookRotation(gunDirLocal, gunUpLocal);
+            Quaternion gunFrame = Quaternion.LookRotation(gunDirLocal, gunUpLocal);
             // Undoes the copied prefab's barrel/up frame, then applies the world aim, so the real
             // barrel points along aimDir.
-            Quaternion qRot = Quaternion.LookRotation(aimDir, Vector3.up) * Quaternion.Inverse(inv);
+            Quaternion qRot = Quaternion.LookRotation(aimDir, Vector3.up) * Quaternion.Inverse(gunFrame);
             gun.transform.rotation = qRot;
             // Shifts the gun back by half the scaled muzzle offset, which puts the middle of the
             // barrel on the pivot.
@@ -1440,7 +1440,7 @@ namespace ZaldaFen.CompanyHog
             // brightness, and returns null when neither shader exists, in which case Part keeps
             // the primitive's default material.
             var sh = Shader.Find("HDRP/Lit");
-            if (sh != null) { var m2 = new Material(sh); m2.SetColor("_BaseColor", c); m2.SetFloat("_Metallic", metal); m2.SetFloat("_Smoothness", smooth); return m2; }
+            if (sh != null) { var mL = new Material(sh); mL.SetColor("_BaseColor", c); mL.SetFloat("_Metallic", metal); mL.SetFloat("_Smoothness", smooth); return mL; }
             sh = Shader.Find("HDRP/Unlit");
             if (sh == null) return null;
             var mU = new Material(sh); mU.SetColor("_UnlitColor", c * 0.8f); return mU;
@@ -1729,7 +1729,7 @@ namespace ZaldaFen.CompanyHog
             if (trig == null) return;
             trig.hoverTip = $"Hog-Klingel: Company Hog kaufen (${HogShop.Price}) : [E]";
             trig.disabledHoverTip = "";
-            if (trig2 != null) { trig2.hoverTip = $"Scout-Klingel: Company Scout + Anhaenger kaufen (${ScoutPriceNow}) : [E]"; trig2.disabledHoverTip = ""; }
+            if (scoutTrig != null) { scoutTrig.hoverTip = $"Scout-Klingel: Company Scout + Anhaenger kaufen (${ScoutPriceNow}) : [E]"; scoutTrig.disabledHoverTip = ""; }
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace ZaldaFen.CompanyHog
             {
                 // The rider is dismounted before Destroy, and peers get a message carrying the old
                 // bike's netId.
-                if (currentScout != null) { currentScout.ForceDismount(); HogNet.SendSimple(10, currentScout.netId); Destroy(currentScout.gameObject); }
+                if (currentScout != null) { currentScout.ForceDismount(); HogNet.SendSimple(HogNet.MDestroy, currentScout.netId); Destroy(currentScout.gameObject); }
                 // Projecting onto the ground plane keeps the spawn level when the player looks up
                 // or down. The bike appears 3 units ahead and 0.3 up, facing the same way.
                 var fwd = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
@@ -37,7 +37,7 @@ namespace ZaldaFen.CompanyHog
             }
             if (Plugin.SpawnKey.Value != UnityEngine.InputSystem.Key.None && kb[Plugin.SpawnKey.Value].wasPressedThisFrame && Plugin.BikePrefab != null)
             {
-                if (current != null) { current.ForceDismount(); HogNet.SendSimple(10, current.netId); Destroy(current.gameObject); }
+                if (current != null) { current.ForceDismount(); HogNet.SendSimple(HogNet.MDestroy, current.netId); Destroy(current.gameObject); }
                 var fwd = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
                 current = SpawnBike(player.transform.position + fwd * 3f + Vector3.up * 0.3f, Quaternion.LookRotation(fwd, Vector3.up));
             }

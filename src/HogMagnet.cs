@@ -49,7 +49,7 @@ namespace ZaldaFen.CompanyHog
         /// Horizontal run for a 3 m drop at 35 degrees: 3 / tan(35°) ≈ 3 / 0.700 ≈ 4.28 m along +x
         /// beyond the platform's outer edge.
         /// </summary>
-        private static readonly float RampRun = 3.0f / Mathf.Tan(35f * Mathf.Deg2Rad);  // Rampe: 3 m runter, 35 Grad
+        private static readonly float RampRun = RampDrop / Mathf.Tan(35f * Mathf.Deg2Rad);  // Rampe: 3 m runter, 35 Grad
         private static readonly Vector3 LeverLocal = new Vector3(11.36f, 1.4f, -4.4f);
         private static readonly Vector3 CruiserMagnetLocal = new Vector3(-2.3f, 2.46f, -9.97f);
 
@@ -121,10 +121,10 @@ namespace ZaldaFen.CompanyHog
             TrimRailings();
 
             Transform catwalk = FindIn(hull, "CatwalkShip");
-            Renderer hullRend = catwalk != null ? catwalk.GetComponent<Renderer>() : null;
+            Renderer catwalkRend = catwalk != null ? catwalk.GetComponent<Renderer>() : null;
             // The platform and ramp reuse the catwalk grate material when one is found; otherwise
             // MakeSlab keeps the renderer's default material.
-            Material grate = hullRend != null ? hullRend.sharedMaterial : null;
+            Material grate = catwalkRend != null ? catwalkRend.sharedMaterial : null;
 
             // Plattform + Rampe hinter dem Schiff
             float za = -10.82f, zb = -2.57f, xTop = 13.42f;
@@ -477,7 +477,7 @@ namespace ZaldaFen.CompanyHog
         }
 
         // Gelaender entlang der Rampe: Stangen, Pfosten, Blenden und unsichtbare Wand
-        private void RampRail(float z, float x2)
+        private void RampRail(float z, float xTop)
         {
             // Materials are looked up by the ship's object names; whichever of rail or post
             // material is missing takes the other's, and the lining materials may stay null.
@@ -497,13 +497,13 @@ namespace ZaldaFen.CompanyHog
             float outz = z - side * 0.065f;
             const float fall = 2.6f;
             // The rail descends only 2.6 m of the ramp's 3 m, so its run is 4.28·2.6/3 ≈ 3.71 m.
-            // buc follows the platform edge and then the full ramp slope down to y -3.07.
-            float run = RampRun * (fall / 3f);
-            List<Vector3> buc = new List<Vector3> {
-                new Vector3(Edge, Floor, z), new Vector3(x2, Floor, z),
-                new Vector3(x2 + RampRun, -(3.07f), z) };
+            // edgeLine follows the platform edge and then the full ramp slope down to y -3.07.
+            float run = RampRun * (fall / RampDrop);
+            List<Vector3> edgeLine = new List<Vector3> {
+                new Vector3(Edge, Floor, z), new Vector3(xTop, Floor, z),
+                new Vector3(xTop + RampRun, -(3.07f), z) };
             List<Vector3> rmp = new List<Vector3> {
-                new Vector3(x2, Floor, outz), new Vector3(x2 + run, Floor - fall, outz) };
+                new Vector3(xTop, Floor, outz), new Vector3(xTop + run, Floor - fall, outz) };
             // Schachtkopf hinten (Original x=12.96)
             Vector3 k0 = new Vector3(12.96f, Floor, -6.695f + side * 4.245f);
             // For each of the two heights, 1.47 m and 0.77 m, a rail runs from the ship's rail
@@ -538,12 +538,12 @@ namespace ZaldaFen.CompanyHog
             int kp = Mathf.Max(1, Mathf.CeilToInt(dr.magnitude / 1.2f));
             for (int i = 0; i <= kp; i++)
                 Cyl("HogGelaenderPfosten", rmp[0] + dr * ((float)i / (float)kp) + Vector3.down * 0.39f, Vector3.up, 1.825f, 0.060f, pmat, false);
-            // Two strips run along each buc segment, the platform edge and the ramp: a trim panel
+            // Two strips run along each edgeLine segment, the platform edge and the ramp: a trim panel
             // from 0.48 to 0.17 m below and a strip from 0.08 m below to 0.12 m above.
-            for (int i = 0; i < buc.Count - 1; i++)
+            for (int i = 0; i < edgeLine.Count - 1; i++)
             {
-                Plate("HogBlende", buc[i], buc[i + 1], -0.48f, -0.17f, side, zmat);
-                Plate("HogLeiste", buc[i], buc[i + 1], -0.08f, 0.12f, side, lmat);
+                Plate("HogBlende", edgeLine[i], edgeLine[i + 1], -0.48f, -0.17f, side, zmat);
+                Plate("HogLeiste", edgeLine[i], edgeLine[i + 1], -0.08f, 0.12f, side, lmat);
             }
             // Unsichtbare Wand entlang der Stangen
             Vector3[] wall = { k0, rmp[0], rmp[1] };

@@ -90,7 +90,7 @@ public partial class HogBike : MonoBehaviour, IHittable
                 if (tailMat != null)
                 {
                     Material flameMat = new Material(tailMat);
-                    Color flameColor = ((j == 0) ? new Color(1f, 0.35f, 0.05f) : new Color(1f, 0.85f, HoseTime));
+                    Color flameColor = ((j == 0) ? new Color(1f, 0.35f, 0.05f) : new Color(1f, 0.85f, 0.4f));
                     flameMat.SetColor("_BaseColor", flameColor);
                     flameMat.SetColor("_Color", flameColor);
                     flameMats.Add(flameMat);
@@ -176,7 +176,7 @@ public partial class HogBike : MonoBehaviour, IHittable
             {
                 continue;
             }
-            float noise = Mathf.PerlinNoise(fireNoise, (float)i * 3.1f);
+            float noise = Mathf.PerlinNoise(fireNoise, i * 3.1f);
             // A second, slower noise channel makes the flame 35% longer whenever its value is
             // above 0.62.
             float burst = ((!(Mathf.PerlinNoise(fireNoise * 0.5f + 7f, i) > 0.62f)) ? 1f : 1.35f);
@@ -246,8 +246,8 @@ public partial class HogBike : MonoBehaviour, IHittable
             }
             // The hinge is 0.34 to the side given by wreckSide, at ground height, so the bike tips
             // over one footprint edge instead of spinning around its centre.
-            Vector3 hinge = new Vector3((float)wreckSide * 0.34f, wheeliePivot.y, modelBasePos.z);
-            Quaternion tilt = Quaternion.AngleAxis(-(float)wreckSide * angle, Vector3.forward);
+            Vector3 hinge = new Vector3(wreckSide * 0.34f, wheeliePivot.y, modelBasePos.z);
+            Quaternion tilt = Quaternion.AngleAxis(-wreckSide * angle, Vector3.forward);
             model.localPosition = hinge + tilt * (modelBasePos - hinge);
             model.localRotation = tilt * modelBaseRot;
             if (pipes != null)
@@ -325,7 +325,7 @@ public partial class HogBike : MonoBehaviour, IHittable
     private static float GaugeT(float speed01)
     {
         float t = Mathf.Clamp01(speed01);
-        t = t * t * HoseTime + t * 0.6f;
+        t = t * t * 0.4f + t * 0.6f;
         return 0.07f + 0.93f * t;
     }
 
@@ -368,7 +368,7 @@ public partial class HogBike : MonoBehaviour, IHittable
         {
             // Computes the same curve as GaugeT before the offset, so pitch and gauge move
             // together.
-            float rpmCurve = speed01 * speed01 * HoseTime + speed01 * 0.6f;
+            float rpmCurve = speed01 * speed01 * 0.4f + speed01 * 0.6f;
             float limiter = 1f;
             if (revRpm > 0.98f)
             {
@@ -510,7 +510,7 @@ public partial class HogBike : MonoBehaviour, IHittable
             trigger.cooldownTime = 0.6f;
             trigger.playerPositionNode = null;
             trigger.overridePlayerParent = null;
-            ((UnityEvent<PlayerControllerB>)trigger.onInteract).AddListener(delegate (PlayerControllerB pl)
+            trigger.onInteract.AddListener(delegate (PlayerControllerB pl)
             {
                 SeatInteract(pl);
             });
@@ -536,10 +536,9 @@ public partial class HogBike : MonoBehaviour, IHittable
         {
             Material[] sharedMaterials = renderer.sharedMaterials;
             bool hasGauge = false;
-            Material[] array = sharedMaterials;
-            for (int j = 0; j < array.Length; j++)
+            for (int j = 0; j < sharedMaterials.Length; j++)
             {
-                if (array[j] != null && (array[j].name.StartsWith("GaugeMarks") || array[j].name.StartsWith("GaugeNeedle")))
+                if (sharedMaterials[j] != null && (sharedMaterials[j].name.StartsWith("GaugeMarks") || sharedMaterials[j].name.StartsWith("GaugeNeedle")))
                 {
                     hasGauge = true;
                 }

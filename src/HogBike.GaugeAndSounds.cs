@@ -131,7 +131,7 @@ namespace ZaldaFen.CompanyHog
             // below 1 are raised to 1.
             float boostTime = Mathf.Max(1f, Plugin.BoostLimit.Value);
             // Kühlen nur bei abgestelltem Motor oder wenn der Zeiger unter der Hälfte steht
-            bool atTop = !engineOn || GaugeT(Mathf.Clamp01(lastRpm)) < 0.5f;
+            bool canCool = !engineOn || GaugeT(Mathf.Clamp01(lastRpm)) < 0.5f;
             // erneuter Boost bei schon heißem Motor: sofort überhitzt
             if (boosting && !prevBoosting && boostHeat >= 0.7f && engineOn && !wrecked)
                 boostHeat = Mathf.Max(boostHeat, 1f);
@@ -139,9 +139,9 @@ namespace ZaldaFen.CompanyHog
             // boost.
             prevBoosting = boosting;
             // Heat caps at 1.1, so a short cool-down is needed before h drops below 1 again. When
-            // neither boosting nor atTop, heat simply holds.
+            // neither boosting nor canCool, heat simply holds.
             if (boosting) boostHeat = Mathf.Min(1.1f, boostHeat + Time.deltaTime / boostTime);
-            else if (atTop) boostHeat = Mathf.Max(0f, boostHeat - Time.deltaTime / (boostTime * 1.5f));
+            else if (canCool) boostHeat = Mathf.Max(0f, boostHeat - Time.deltaTime / (boostTime * 1.5f));
             // With no skull material, the alarm and overheat damage below are skipped too, though
             // heat still changes.
             if (skullMat == null) return;
@@ -254,7 +254,7 @@ namespace ZaldaFen.CompanyHog
             // The trigger is created once, below the bag, scaled by the bike's height.
             if (bagTrigger == null)      // [E] an der Tasche – legt die Gallone weg/holt sie heraus
                 bagTrigger = MakeTrigger("ScoutGallonenTasche", gallonBag.position - transform.up * 0.12f * transform.lossyScale.y,
-                    new Vector3(0.45f, 0.5f, 0.6f), "Gallone verstauen : [E]", HoseTime, pl =>
+                    new Vector3(0.45f, 0.5f, 0.6f), "Gallone verstauen : [E]", 0.4f, pl =>
                 {
                     // The callback acts only for the local player; the result reaches others
                     // through SetBag's network send.
@@ -276,10 +276,10 @@ namespace ZaldaFen.CompanyHog
             PlayerControllerB local = HogController.LocalPlayer();
             bool canTake = bagCan == null && local != null && HogFuelItem.IsPetrol(local.currentlyHeldObjectServer);
             bool canGive = bagCan != null && bagHidden && local != null && local.currentlyHeldObjectServer == null;
-            // Despite its name, this decides whether the trigger can be used: the bike is not
+            // This decides whether the trigger can be used: the bike is not
             // wrecked, one action applies, and the local player sits in neither seat.
-            bool seated = !wrecked && (canTake || canGive) && rider != local && passenger != local;
-            if (bagTrigger.interactable != seated) bagTrigger.interactable = seated;
+            bool usable = !wrecked && (canTake || canGive) && rider != local && passenger != local;
+            if (bagTrigger.interactable != usable) bagTrigger.interactable = usable;
             bagTrigger.hoverTip = canGive ? "Gallone rausnehmen : [E]" : "Gallone verstauen : [E]";
             // A disabled hint appears only while a can is stowed; otherwise it is empty.
             bagTrigger.disabledHoverTip = bagCan != null && bagHidden ? "Gallone ist verstaut" : string.Empty;
@@ -366,8 +366,8 @@ namespace ZaldaFen.CompanyHog
                             if (lv == null || lv.spawnableMapObjects == null) continue;
                             foreach (SpawnableMapObject so in lv.spawnableMapObjects)
                             {
-                                Landmine smo = so?.prefabToSpawn != null ? so.prefabToSpawn.GetComponentInChildren<Landmine>(true) : null;
-                                if (smo != null && smo.mineDetonate != null) { boomClip = smo.mineDetonate; break; }
+                                Landmine mine = so?.prefabToSpawn != null ? so.prefabToSpawn.GetComponentInChildren<Landmine>(true) : null;
+                                if (mine != null && mine.mineDetonate != null) { boomClip = mine.mineDetonate; break; }
                             }
                             if (boomClip != null) break;
                         }
@@ -394,8 +394,8 @@ namespace ZaldaFen.CompanyHog
                 // One-pole low-pass on noise. Its coefficient slides from 0.5 to 0.04 over the
                 // first 0.6 s.
                 lp += (noise - lp) * Mathf.Lerp(0.5f, 0.04f, Mathf.Clamp01(t / 0.6f));     // Rauschen wird dunkler
-                // The bass pitch falls from 90 to 38 Hz over HoseTime seconds.
-                float fr = Mathf.Lerp(90f, 38f, Mathf.Clamp01(t / HoseTime));
+                // The bass pitch falls from 90 to 38 Hz over 0.4 seconds.
+                float fr = Mathf.Lerp(90f, 38f, Mathf.Clamp01(t / 0.4f));
                 // The bass decays by exp(-5 t), to about 5% after 0.6 s.
                 float boom = Mathf.Sin(2f * Mathf.PI * fr * t) * Mathf.Exp(-t * 5f);
                 // A 3 ms fade-in avoids a click at the very start.
@@ -424,9 +424,9 @@ namespace ZaldaFen.CompanyHog
             if (running)
             {
                 float s = Mathf.Clamp01(speed01);
-                // Speed shaping: s squared times HoseTime, plus 0.6 s. The result is clamped to
+                // Speed shaping: s squared times 0.4, plus 0.6 s. The result is clamped to
                 // 0..1 further down.
-                s = s * s * HoseTime + s * 0.6f;
+                s = s * s * 0.4f + s * 0.6f;
                 // Idle sits at 0.07 of the scale, and the remaining 0.93 follows speed.
                 target = 0.07f + 0.93f * s;
                 // Two sines add a small jitter of at most 0.01.
@@ -535,12 +535,12 @@ namespace ZaldaFen.CompanyHog
                 // spin with the tire.
                 GameObject sm = Instantiate(exhaustTemplate.gameObject, transform);
                 sm.name = "ReifenQualm";
-                float inv = Mathf.Max(0.01f, transform.lossyScale.y);    // lokal: unterhalb der Hinterradmitte
+                float scaleY = Mathf.Max(0.01f, transform.lossyScale.y);    // lokal: unterhalb der Hinterradmitte
                 // Bike-local position of the rear hub, lowered by 0.8 radius and moved 0.1 back.
                 // The radius is divided by the bike's vertical scale because local units are
                 // scaled.
                 sm.transform.localPosition = transform.InverseTransformPoint(wheelR.position)
-                    - Vector3.up * (wheelRadius * 0.8f / inv) - Vector3.forward * 0.1f;
+                    - Vector3.up * (wheelRadius * 0.8f / scaleY) - Vector3.forward * 0.1f;
                 sm.transform.rotation = Quaternion.LookRotation(-transform.forward + Vector3.up * 0.6f, Vector3.up);
                 sm.transform.localScale = Vector3.one * 0.9f;
                 ParticleSystem ps = sm.GetComponent<ParticleSystem>();

@@ -53,8 +53,7 @@ namespace ZaldaFen.CompanyHog
 
             try
             {
-                Transform owner2 = owner;
-                var go = UnityEngine.Object.Instantiate(seatTemplate.gameObject, owner2);
+                var go = UnityEngine.Object.Instantiate(seatTemplate.gameObject, owner);
                 go.name = name;
                 // Child objects, colliders and network objects are stripped from the clone so it
                 // is only a bare trigger. Colliders and NetworkObjects go at once with
@@ -76,8 +75,8 @@ namespace ZaldaFen.CompanyHog
                 }
 
                 go.transform.position = worldPos;
-                go.transform.rotation = owner2.rotation;
-                var sv = owner2.lossyScale;
+                go.transform.rotation = owner.rotation;
+                var sv = owner.lossyScale;
                 // Inverts the owner's scale so that size is in world units, e.g. an owner scaled 2
                 // gives a local scale of 0.5. The 0.01 floor avoids dividing by zero on a
                 // flattened owner.
@@ -222,11 +221,11 @@ namespace ZaldaFen.CompanyHog
             passenger = null;
             p.disableMoveInput = false;
             // The exit point lies beside the seat. At scale 1 a rear passenger lands 1.4 to the
-            // right of the bike's origin and HoseTime behind it, and a sidecar passenger 0.75 to
+            // right of the bike's origin and 0.4 behind it, and a sidecar passenger 0.75 to
             // the right of the sidecar seat, both 0.2 up.
             Vector3 pos = sidecarSeat != null
                 ? sidecarSeat.position + transform.right * (0.75f * transform.lossyScale.x) + Vector3.up * 0.2f
-                : transform.position + transform.right * (0.8f * transform.lossyScale.x + 0.6f) - transform.forward * HoseTime + Vector3.up * 0.2f;
+                : transform.position + transform.right * (0.8f * transform.lossyScale.x + 0.6f) - transform.forward * 0.4f + Vector3.up * 0.2f;
             p.TeleportPlayer(pos, false, 0f, false, true);
             IgnorePass(p, false);
             StopSeatPose(p);
@@ -315,10 +314,9 @@ namespace ZaldaFen.CompanyHog
             }
 
             float s = transform.lossyScale.y;
-            var lsFwd = transform.forward;
             var want = seat.position
                 + transform.up * (Plugin.BodyHip.Value + (back ? 0.03f : 0f)) * s
-                - lsFwd * ((back ? 0.42f : 0.02f) * s);
+                - transform.forward * ((back ? 0.42f : 0.02f) * s);
             if (back && sidecarSeat != null)
             {
                 want = sidecarSeat.position + transform.up * (Plugin.BodyHip.Value * s);

@@ -447,13 +447,13 @@ namespace ZaldaFen.CompanyHog
             // Fuel is taken directly, while health is handled below.
             fuel = fu;
             // Fahrer folgt dem zuletzt gemeldeten Zustand
-            var te = riderId >= 0 ? HogNet.Player(riderId) : null;
-            if (te != remoteRider)
+            var reportedRider = riderId >= 0 ? HogNet.Player(riderId) : null;
+            if (reportedRider != remoteRider)
             {
                 if (remoteRider != null) IgnorePass(remoteRider, false);   // alter Mitfahrer kollidiert wieder normal
-                if (te != null) IgnorePass(te, true);
-                remoteRider = te;
-                if (seatTrigger != null) seatTrigger.interactable = te == null && !wrecked && !attached;
+                if (reportedRider != null) IgnorePass(reportedRider, true);
+                remoteRider = reportedRider;
+                if (seatTrigger != null) seatTrigger.interactable = reportedRider == null && !wrecked && !attached;
             }
             // The wrecked flag triggers the explosion; otherwise health is only ever lowered, and
             // only when it drops by more than 0.01.

@@ -178,7 +178,7 @@ namespace ZaldaFen.CompanyHog
             // slide still hits with its real direction.
             Vector3 heading = Quaternion.Euler(0f, yawDeg, 0f) * Vector3.forward;
             Vector3 velocity = Quaternion.Euler(0f, slideYaw, 0f) * Vector3.forward * speed;
-            float impact = 0f, rideBarFacing = 0f;
+            float impact = 0f, headOn = 0f;
 
             for (int i = 0; i < c.contactCount; i++)
             {
@@ -195,12 +195,12 @@ namespace ZaldaFen.CompanyHog
                 // 1 means the wall is hit square on and 0 means scraping along it. The 0.77
                 // threshold below is roughly cos 40°, so the hit must be within about 40° of
                 // straight ahead.
-                rideBarFacing = Mathf.Max(rideBarFacing,
+                headOn = Mathf.Max(headOn,
                     Mathf.Abs(Vector3.Dot(heading, Vector3.ProjectOnPlane(normal, Vector3.up).normalized)));
             }
 
             // Frontalcrash gegen eine Wand.
-            if (Plugin.FrontalKill.Value > 0f && speed >= Plugin.FrontalKill.Value && rideBarFacing > 0.77f
+            if (Plugin.FrontalKill.Value > 0f && speed >= Plugin.FrontalKill.Value && headOn > 0.77f
                 && Time.time >= graceUntil && graceUntil >= 0f && WallAhead())
             {
                 crashCool = 1f;
@@ -282,7 +282,7 @@ namespace ZaldaFen.CompanyHog
             if (!lost) return false;
 
             Plugin.Log.LogWarning("[Sicherheit] Motorrad ist durch den Boden gefallen (y " + rb.position.y.ToString("0.0") + ") -> zurueck auf " + safePos.ToString("F1"));
-            bool was = rb.isKinematic;
+            bool wasKinematic = rb.isKinematic;
             // The body is made non-kinematic for a moment so its velocities can be zeroed, and the
             // original flag is restored afterwards.
             rb.isKinematic = false;
@@ -291,7 +291,7 @@ namespace ZaldaFen.CompanyHog
             rb.position = safePos + Vector3.up * 0.6f;
             rb.rotation = safeRot;
             transform.SetPositionAndRotation(rb.position, rb.rotation);
-            rb.isKinematic = was;
+            rb.isKinematic = wasKinematic;
             speed = 0f; pitchNow = 0f; noGroundT = 0f; fallMinVy = 0f; airT = 0f;
             yawDeg = safeRot.eulerAngles.y;
             // slideYaw is matched to yawDeg so the bike does not keep a sideways slide after
@@ -397,7 +397,7 @@ namespace ZaldaFen.CompanyHog
             if (wrecked) return;
             // Only a local explosion is sent to the others, so a remote copy that receives it does
             // not send it back.
-            if (!remote) HogNet.SendSimple(5, netId);        // Explosion an die anderen Clients melden
+            if (!remote) HogNet.SendSimple(HogNet.MExplode, netId);        // Explosion an die anderen Clients melden
             wrecked = true; health = 0f; stage = 3;
             Plugin.Log.LogInfo("[Schaden] EXPLOSION – " + why);
             boostOn = false; boostVis = 0f; misfireT = 0f;
@@ -461,8 +461,8 @@ namespace ZaldaFen.CompanyHog
                         Vector3 p = at + Quaternion.Euler(0f, i * 360f / pieces + UnityEngine.Random.Range(-20f, 20f), 0f) * Vector3.forward * UnityEngine.Random.Range(0.6f, 1.2f);
                         // Each piece is worth 40% of a normal sheet value, held to 8..60. Example:
                         // a roll of 30 becomes 12.
-                        int val = Mathf.Clamp(Mathf.RoundToInt(UnityEngine.Random.Range(sheet.minValue, sheet.maxValue + 1) * 0.4f), 8, 60);
-                        SpawnScrap(sheet, p, val);
+                        int scrapValue = Mathf.Clamp(Mathf.RoundToInt(UnityEngine.Random.Range(sheet.minValue, sheet.maxValue + 1) * 0.4f), 8, 60);
+                        SpawnScrap(sheet, p, scrapValue);
                     }
                     Plugin.Log.LogInfo("[Schaden] Scout zerlegt: " + pieces + " Metallbleche");
                     return;
@@ -477,20 +477,20 @@ namespace ZaldaFen.CompanyHog
             }
             catch (Exception e) { Plugin.Log.LogWarning("[Schaden] Schrott: " + e.Message); }
         }
-        static void SpawnScrap(Item item, Vector3 pos, int val)
+        static void SpawnScrap(Item item, Vector3 pos, int scrapValue)
         {
             Transform parent = RoundManager.Instance != null && RoundManager.Instance.spawnedScrapContainer != null ? RoundManager.Instance.spawnedScrapContainer : null;
             GameObject go = UnityEngine.Object.Instantiate(item.spawnPrefab, pos, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), parent);
             // The value is set before Spawn, and SyncScrapValuesClientRpc sends it to clients
             // afterwards.
-            GrabbableObject g = go.GetComponent<GrabbableObject>(); if (g != null) { g.fallTime = 0; g.SetScrapValue(val); }
+            GrabbableObject g = go.GetComponent<GrabbableObject>(); if (g != null) { g.fallTime = 0; g.SetScrapValue(scrapValue); }
             NetworkObject net = go.GetComponent<NetworkObject>();
             if (net != null) net.Spawn();
             // Gegenstand auf den Boden fallen lassen.
             if (g != null) { try { g.FallToGround(false, true, pos); } catch { } }
 
             if (net != null && RoundManager.Instance != null)
-                RoundManager.Instance.SyncScrapValuesClientRpc(new NetworkObjectReference[] { net }, new int[] { val });
+                RoundManager.Instance.SyncScrapValuesClientRpc(new NetworkObjectReference[] { net }, new int[] { scrapValue });
         }
         void Char()
         {

@@ -201,9 +201,6 @@ public partial class HogBike : MonoBehaviour, IHittable
     private LineRenderer hose;
     private AudioSource fillSrc;
     private static AudioClip gurgleClip;
-    /// <summary>
-    /// Also used in Update as the 0.4 margin above WalkFwdSpeed for the forward leg-paddle window.
-    /// </summary>
     private const float HoseTime = 0.4f;
     private Light headLight;
     private float flickBurstEnd;
@@ -531,11 +528,11 @@ public partial class HogBike : MonoBehaviour, IHittable
         float steerIn = hasCtrl ? (kb.dKey.isPressed ? 1f : 0f) - (kb.aKey.isPressed ? 1f : 0f) : 0f;
         // Drift needs a non-scout bike, S without W, steering input and speed above 12% of max.
         // drift then rises at 4/s (full in 0.25 s) and falls at 2.2/s (about 0.45 s).
-        bool scoutDrift = !scout && brakes && !gasKeys && Mathf.Abs(steerIn) > 0.1f && speed > max * 0.12f;
-        drift = Mathf.MoveTowards(drift, scoutDrift ? 1f : 0f, Time.deltaTime * (scoutDrift ? (scout ? 1.6f : 4f) : 2.2f));
+        bool drifting = !scout && brakes && !gasKeys && Mathf.Abs(steerIn) > 0.1f && speed > max * 0.12f;
+        drift = Mathf.MoveTowards(drift, drifting ? 1f : 0f, Time.deltaTime * (drifting ? (scout ? 1.6f : 4f) : 2.2f));
         // Acceleration rate toward max: max 20 with SecondsToTopSpeed 4 gives 5 m/s²; the 0.1
         // floor avoids dividing by zero.
-        float decel = max / Mathf.Max(0.1f, Plugin.SecondsToTopSpeed.Value);
+        float accel = max / Mathf.Max(0.1f, Plugin.SecondsToTopSpeed.Value);
         float gaugeRF = GaugeT(Mathf.Max(0f, speed) / max);
 
         // Hysteresis: boost needs the gauge at 2/3 or more to engage but stays on down to 0.6, so
@@ -553,11 +550,11 @@ public partial class HogBike : MonoBehaviour, IHittable
         // when above max after a boost. Gas while reversing brakes. S while moving forward brakes,
         // scaled by DriftBrake while drifting. S held over 0.35 s at rest reverses toward
         // -WalkBackSpeed. Otherwise the bike coasts.
-        if (boosting) speed = Mathf.MoveTowards(speed, max * Plugin.BoostSpeed.Value, (decel * 1.8f) * Time.deltaTime);
+        if (boosting) speed = Mathf.MoveTowards(speed, max * Plugin.BoostSpeed.Value, (accel * 1.8f) * Time.deltaTime);
         else if (neutral && speed >= -0.05f) { speed = Mathf.MoveTowards(speed, Plugin.WalkFwdSpeed.Value, 0.8f * Time.deltaTime); brakeHold = 0f; }
-        else if (gas && speed >= -0.01f) { speed = Mathf.MoveTowards(speed, max, (speed > max ? decel * 0.6f : decel) * Time.deltaTime); brakeHold = 0f; }
+        else if (gas && speed >= -0.01f) { speed = Mathf.MoveTowards(speed, max, (speed > max ? accel * 0.6f : accel) * Time.deltaTime); brakeHold = 0f; }
         else if (gas) speed = Mathf.MoveTowards(speed, 0f, Plugin.BrakeDecel.Value * Time.deltaTime);    // gas over reverse = brake
-        else if (brakes && speed > 0.05f) { speed = Mathf.MoveTowards(speed, 0f, Plugin.BrakeDecel.Value * (scoutDrift ? Plugin.DriftBrake.Value : 1f) * Time.deltaTime); brakeHold = 0f; }
+        else if (brakes && speed > 0.05f) { speed = Mathf.MoveTowards(speed, 0f, Plugin.BrakeDecel.Value * (drifting ? Plugin.DriftBrake.Value : 1f) * Time.deltaTime); brakeHold = 0f; }
         else if (brakes && !gasKeys) { brakeHold += Time.deltaTime; if (brakeHold > 0.35f) speed = Mathf.MoveTowards(speed, -Plugin.WalkBackSpeed.Value, 0.8f * Time.deltaTime); }
         else { speed = Mathf.MoveTowards(speed, 0f, (speed < 0f ? 1.6f : 1.5f) * Time.deltaTime); brakeHold = 0f; }
         if (display) speed = 0f;   // in the shop it stands still
@@ -566,7 +563,7 @@ public partial class HogBike : MonoBehaviour, IHittable
         // Leg paddle sign: forward while pushing slowly, backward once reverse is engaged and
         // moving.
         paddleDir = 0;
-        if (neutral && speed > 0.02f && speed < Plugin.WalkFwdSpeed.Value + HoseTime) paddleDir = 1;
+        if (neutral && speed > 0.02f && speed < Plugin.WalkFwdSpeed.Value + 0.4f) paddleDir = 1;
         else if (brakes && !gasKeys && brakeHold > 0.35f && speed < -0.02f) paddleDir = -1;
 
         if (grounded) {
@@ -622,10 +619,10 @@ public partial class HogBike : MonoBehaviour, IHittable
         Vibrate(rpm, lean);
         ApplyWheelie();
         UpdateFire();
-        bool geigerStop = tooSteep && gas && engineOn;     // stuck on a too-steep slope: rear wheel still burns rubber
+        bool burnout = tooSteep && gas && engineOn;     // stuck on a too-steep slope: rear wheel still burns rubber
         // Hard braking above 45% of max skids from 0.2 up to 1.0 at max: at 72.5% it gives 0.6.
-        bool warp = brakes && speed > max * 0.45f;
-        float skid = geigerStop ? 1f : warp ? Mathf.InverseLerp(max * 0.45f, max, speed) * 0.8f + 0.2f : 0f;
+        bool hardBrake = brakes && speed > max * 0.45f;
+        float skid = burnout ? 1f : hardBrake ? Mathf.InverseLerp(max * 0.45f, max, speed) * 0.8f + 0.2f : 0f;
         float skidYawChange = Mathf.Abs(Mathf.DeltaAngle(slideYaw, yawDeg));
         // A heading gap of 4°–25° between slideYaw and yawDeg maps to 0–1, and drift counts if
         // higher. It is scaled to reach full only at 20% of max, so a bike standing still never
@@ -635,7 +632,7 @@ public partial class HogBike : MonoBehaviour, IHittable
         Skid(skid);
         TireSmoke(cornering * Mathf.Clamp01(frac * 1.5f));
 
-        if (geigerStop && wheelR != null) {
+        if (burnout && wheelR != null) {
             // Spins the rear wheel at top-speed rate while stuck: max 20 over radius 0.34 is about
             // 58.8 rad/s, about 3370°/s.
             wheelR.Rotate(axleR, (max / wheelRadius) * Mathf.Rad2Deg * Time.deltaTime, Space.Self);

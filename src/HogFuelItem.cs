@@ -205,41 +205,41 @@ namespace ZaldaFen.CompanyHog
             if (Petrol.grabSFX != null) { return; }
 
             // Toene, Symbol und Haltung von der ersten gefundenen Vorlage uebernehmen
-            Item bow = null;
+            Item template = null;
             string[] order = { "V-type engine", "Large axle", "Cash register", "Bottles", "Weed killer" };
             // The outer loop runs over the preference list, so the earliest name present in the
             // item list wins regardless of where it sits in that list.
             foreach (string nm in order)
             {
                 foreach (Item it in items)
-                    if (it != null && it.itemName == nm) { bow = it; break; }
-                if (bow != null) { break; }
+                    if (it != null && it.itemName == nm) { template = it; break; }
+                if (template != null) { break; }
             }
             // With none of the template items present the canister keeps its empty sounds, icon
             // and animation, and the next call tries again.
-            if (bow == null) { return; }
-            Petrol.grabSFX = bow.grabSFX; Petrol.dropSFX = bow.dropSFX;
-            Petrol.pocketSFX = bow.pocketSFX; Petrol.throwSFX = bow.throwSFX;
-            Petrol.itemIcon = bow.itemIcon; // Inventarsymbol der Vorlage
-            Petrol.clinkAudios = bow.clinkAudios;
+            if (template == null) { return; }
+            Petrol.grabSFX = template.grabSFX; Petrol.dropSFX = template.dropSFX;
+            Petrol.pocketSFX = template.pocketSFX; Petrol.throwSFX = template.throwSFX;
+            Petrol.itemIcon = template.itemIcon; // Inventarsymbol der Vorlage
+            Petrol.clinkAudios = template.clinkAudios;
             // Greifanimation der Vorlage, Halten immer beidhaendig
-            Petrol.grabAnimationTime = bow.grabAnimationTime;
-            Petrol.grabAnim = bow.grabAnim;
+            Petrol.grabAnimationTime = template.grabAnimationTime;
+            Petrol.grabAnim = template.grabAnim;
             Petrol.twoHandedAnimation = true;
             // Mittelpunkte beider Modelle fuers Log
-            Vector3 metal = LocalCenter(bow.spawnPrefab);
-            Vector3 can = LocalCenter(Petrol.spawnPrefab);
+            Vector3 templateCenter = LocalCenter(template.spawnPrefab);
+            Vector3 canCenter = LocalCenter(Petrol.spawnPrefab);
             // Hold rotation is the template's plus the configured offset, so config values act as
             // adjustments relative to the template.
-            Petrol.rotationOffset = bow.rotationOffset + Plugin.CanHoldRot.Value;
-            Vector3 pos = bow.positionOffset;
+            Petrol.rotationOffset = template.rotationOffset + Plugin.CanHoldRot.Value;
+            Vector3 pos = template.positionOffset;
             // Limits the template's hold offset to a length of 0.5: (0.6, 0, 0.8) has length 1 and
             // becomes (0.3, 0, 0.4) before the configured position offset is added.
             if (pos.magnitude > 0.5f) { pos = pos.normalized * 0.5f; }
             Petrol.positionOffset = pos + Plugin.CanHoldPos.Value;
             Plugin.Log.LogInfo("[Benzin] Haltung: pos " + Petrol.positionOffset + " rot " + Petrol.rotationOffset
-                + " (Vorlage-Mitte " + metal + ", Gallone-Mitte " + can + ")");
-            Plugin.Log.LogInfo("[Benzin] Vorlage fuer Ton/Icon: " + bow.itemName);
+                + " (Vorlage-Mitte " + templateCenter + ", Gallone-Mitte " + canCenter + ")");
+            Plugin.Log.LogInfo("[Benzin] Vorlage fuer Ton/Icon: " + template.itemName);
         }
 
         /// <summary>Mittelpunkt der sichtbaren Meshes eines Prefabs in dessen Ursprungs-Koordinaten.</summary>
@@ -368,11 +368,11 @@ namespace ZaldaFen.CompanyHog
             if (t == null || t.buyableItemsList == null) { return; }
             if (t.itemSalesPercentages == null || t.itemSalesPercentages.Length < t.buyableItemsList.Length)
             {
-                int[] a = new int[t.buyableItemsList.Length];
+                int[] rates = new int[t.buyableItemsList.Length];
                 // Existing rates are kept and new slots get 100: with 3 rates and 4 items, the
                 // fourth item is sold at 100.
-                for (int i = 0; i < a.Length; i++) { a[i] = t.itemSalesPercentages != null && i < t.itemSalesPercentages.Length ? t.itemSalesPercentages[i] : 100; }
-                t.itemSalesPercentages = a;
+                for (int i = 0; i < rates.Length; i++) { rates[i] = t.itemSalesPercentages != null && i < t.itemSalesPercentages.Length ? t.itemSalesPercentages[i] : 100; }
+                t.itemSalesPercentages = rates;
             }
         }
 
@@ -437,17 +437,17 @@ namespace ZaldaFen.CompanyHog
         /// </summary>
         private int shown = -1;
 
-        internal static void Attach(GrabbableObject go)
+        internal static void Attach(GrabbableObject can)
         {
             // Returns early when the component already exists, so a second Start call cannot build
             // a second set of displays.
-            if (go == null || go.GetComponent<PetrolDisplay>() != null) { return; }
-            PetrolDisplay pd = go.gameObject.AddComponent<PetrolDisplay>();
-            pd.g = go;
+            if (can == null || can.GetComponent<PetrolDisplay>() != null) { return; }
+            PetrolDisplay pd = can.gameObject.AddComponent<PetrolDisplay>();
+            pd.g = can;
             pd.Build();
             // Lage, Groesse und Sichtbarkeit beim Erscheinen ins Log
-            MeshRenderer mr = go.GetComponentInChildren<MeshRenderer>();
-            Plugin.Log.LogInfo("[Benzin] Gallone im Spiel: pos " + go.transform.position + " Groesse " + go.transform.lossyScale
+            MeshRenderer mr = can.GetComponentInChildren<MeshRenderer>();
+            Plugin.Log.LogInfo("[Benzin] Gallone im Spiel: pos " + can.transform.position + " Groesse " + can.transform.lossyScale
                 + " Renderer " + (mr != null ? mr.enabled + " " + mr.bounds.size + " Ebene " + LayerMask.LayerToName(mr.gameObject.layer) : "fehlt"));
         }
 
@@ -491,14 +491,14 @@ namespace ZaldaFen.CompanyHog
             // 0.4 in z gives alongX true, walls facing +x and -x, half 0.1 and digit width 0.4 ×
             // 0.42 = 0.168.
             bool alongX = size.x < size.z;                 // die schmalere Achse trennt die Seitenwaende
-            Vector3 up = alongX ? Vector3.right : Vector3.forward;  // Normale der Seitenwaende
+            Vector3 normal = alongX ? Vector3.right : Vector3.forward;  // Normale der Seitenwaende
             Vector3 along = alongX ? Vector3.forward : Vector3.right;
             float half = (alongX ? size.x : size.z) * 0.5f;        // Wandabstand
             float width = (alongX ? size.z : size.x) * 0.42f;
             // eine Anzeige je Seitenwand
             for (int sgn = -1; sgn <= 1; sgn += 2)
             {
-                Vector3 side = up * sgn;
+                Vector3 side = normal * sgn;
                 // Placed at 69 percent of the height, and 0.004 outside the wall surface so the
                 // quads don't flicker against the mesh.
                 Vector3 pos = new Vector3(center.x, lo.y + size.y * 0.69f, center.z)
@@ -543,17 +543,17 @@ namespace ZaldaFen.CompanyHog
             // segments whatever the width.
             Quad(seg, Vector2.zero, new Vector2(6.25f, 2.9f), bgMat, 0.0005f);
             Renderer[] res = new Renderer[21];
-            float left0 = -2.325f;
+            float firstDigitX = -2.325f;
             for (int d = 0; d < 3; d++)
             {
                 // Digit centres step by 1.45 units: -2.325, -0.875 and 0.575.
-                float left = left0 + d * (0.75f + 0.7f);
+                float digitX = firstDigitX + d * (0.75f + 0.7f);
                 // Index order here is the bit order Refresh uses: bit i of a pattern switches the
                 // quad at c[i].
                 Vector2[] c = {
-                    new Vector2(left, 1f), new Vector2(left + 0.5f, 0.5f), new Vector2(left + 0.5f, -0.5f),
-                    new Vector2(left, -1f), new Vector2(left - 0.5f, -0.5f), new Vector2(left - 0.5f, 0.5f),
-                    new Vector2(left, 0f) };
+                    new Vector2(digitX, 1f), new Vector2(digitX + 0.5f, 0.5f), new Vector2(digitX + 0.5f, -0.5f),
+                    new Vector2(digitX, -1f), new Vector2(digitX - 0.5f, -0.5f), new Vector2(digitX - 0.5f, 0.5f),
+                    new Vector2(digitX, 0f) };
                 for (int i = 0; i < 7; i++)
                 {
                     bool horiz = i == 0 || i == 3 || i == 6;
@@ -564,11 +564,11 @@ namespace ZaldaFen.CompanyHog
             }
             // Places the percent sign at 1.925, one step past the third digit minus 0.1; its parts
             // use the lit material and never change.
-            float dot = left0 + 3f * (0.75f + 0.7f) - 0.1f;  // rechts neben den Stellen: Prozentzeichen
-            Quad(seg, new Vector2(dot - 0.32f, 0.62f), new Vector2(0.28f, 0.28f), onMat, 0f);
-            Quad(seg, new Vector2(dot + 0.32f, -0.62f), new Vector2(0.28f, 0.28f), onMat, 0f);
-            Renderer nde = Quad(seg, new Vector2(dot, 0f), new Vector2(0.2f, 2.1f), onMat, 0f);
-            nde.transform.localRotation = Quaternion.Euler(0f, 0f, -28f);
+            float percentX = firstDigitX + 3f * (0.75f + 0.7f) - 0.1f;  // rechts neben den Stellen: Prozentzeichen
+            Quad(seg, new Vector2(percentX - 0.32f, 0.62f), new Vector2(0.28f, 0.28f), onMat, 0f);
+            Quad(seg, new Vector2(percentX + 0.32f, -0.62f), new Vector2(0.28f, 0.28f), onMat, 0f);
+            Renderer slash = Quad(seg, new Vector2(percentX, 0f), new Vector2(0.2f, 2.1f), onMat, 0f);
+            slash.transform.localRotation = Quaternion.Euler(0f, 0f, -28f);
             // Only the 21 digit segments are returned; background and percent sign are never
             // touched again.
             return res;
@@ -667,7 +667,7 @@ namespace ZaldaFen.CompanyHog
 
     // Verkaufsraten vor Nutzung an die Itemzahl anpassen
     [HarmonyPatch(typeof(Terminal), "TextPostProcess")]
-    internal static class HogFuelSalesPatch1
+    internal static class HogFuelSalesTextPatch
     {
         /// <summary>
         /// Both terminal paths that handle purchases read the sale rates; each pads the array first
@@ -676,7 +676,7 @@ namespace ZaldaFen.CompanyHog
         static void Prefix(Terminal __instance) { HogFuelItem.FixSales(__instance); }
     }
     [HarmonyPatch(typeof(Terminal), "LoadNewNodeIfAffordable")]
-    internal static class HogFuelSalesPatch2
+    internal static class HogFuelSalesBuyPatch
     {
         static void Prefix(Terminal __instance) { HogFuelItem.FixSales(__instance); } // beide Wege
     }

@@ -48,16 +48,16 @@ namespace ZaldaFen.CompanyHog
         {
             // A new node is created on every call; it only shows the text and clears the screen
             // first.
-            TerminalNode val = ScriptableObject.CreateInstance<TerminalNode>();
-            val.displayText = text;
-            val.clearPreviousText = true;
-            val.maxCharactersToType = 25;
-            val.buyItemIndex = -1;
-            val.buyRerouteToMoon = -1;
-            val.buyVehicleIndex = -1;
-            val.shipUnlockableID = -1;
-            val.displayPlanetInfo = -1;
-            return val;
+            TerminalNode node = ScriptableObject.CreateInstance<TerminalNode>();
+            node.displayText = text;
+            node.clearPreviousText = true;
+            node.maxCharactersToType = 25;
+            node.buyItemIndex = -1;
+            node.buyRerouteToMoon = -1;
+            node.buyVehicleIndex = -1;
+            node.shipUnlockableID = -1;
+            node.displayPlanetInfo = -1;
+            return node;
         }
 
         public static bool FreeForTesting = false;
@@ -71,14 +71,14 @@ namespace ZaldaFen.CompanyHog
             {
                 return true;
             }
-            string text = string.Empty;
+            string input = string.Empty;
             try
             {
                 // The last textAdded characters of the screen are the player's input; if that
                 // fails, the game's own parser runs.
-                string text2 = __instance.screenText.text;
-                int num = Mathf.Clamp(__instance.textAdded, 0, text2.Length);
-                text = text2.Substring(text2.Length - num);
+                string screen = __instance.screenText.text;
+                int inputLength = Mathf.Clamp(__instance.textAdded, 0, screen.Length);
+                input = screen.Substring(screen.Length - inputLength);
             }
             catch
             {
@@ -86,7 +86,7 @@ namespace ZaldaFen.CompanyHog
             }
             // Lower-cases the input and strips everything but letters and spaces, so "Hog!"
             // becomes "hog".
-            string text3 = Regex.Replace(text.ToLowerInvariant(), "[^a-z ]", string.Empty).Trim();
+            string command = Regex.Replace(input.ToLowerInvariant(), "[^a-z ]", string.Empty).Trim();
             if (HogShop.awaitingConfirm)
             {
                 // Cleared first, so any reply ends the confirmation; a reply that is neither
@@ -94,7 +94,7 @@ namespace ZaldaFen.CompanyHog
                 HogShop.awaitingConfirm = false;
                 // Any input starting with c confirms, e.g. "c" or "confirm"; starting with d
                 // denies.
-                if (text3.StartsWith("c"))
+                if (command.StartsWith("c"))
                 {
                     int price = HogShop.Price;
                     if (HogBike.Owns(false) || HogShop.PendingDeliveries > 0 || HogDelivery.Busy)
@@ -127,11 +127,11 @@ namespace ZaldaFen.CompanyHog
                     HogShop.PendingDeliveries++;
                     StartOfRound instance = StartOfRound.Instance;
                     // The message depends on whether the ship has landed and is not leaving.
-                    string text4 = ((instance != null && instance.shipHasLanded && !instance.shipIsLeaving) ? "Das Lieferschiff ist schon unterwegs." : "Das Lieferschiff bringt es, sobald ihr auf einem Mond gelandet seid.");
-                    __result = HogShop.Node($"Bestellt: 1x Company Hog.\nDein Guthaben: ${__instance.groupCredits}.\n\n{text4}\n\n");
+                    string shipNote = ((instance != null && instance.shipHasLanded && !instance.shipIsLeaving) ? "Das Lieferschiff ist schon unterwegs." : "Das Lieferschiff bringt es, sobald ihr auf einem Mond gelandet seid.");
+                    __result = HogShop.Node($"Bestellt: 1x Company Hog.\nDein Guthaben: ${__instance.groupCredits}.\n\n{shipNote}\n\n");
                     return false;
                 }
-                if (text3.StartsWith("d"))
+                if (command.StartsWith("d"))
                 {
                     __result = HogShop.Node("Bestellung abgebrochen.\n\n");
                     return false;
@@ -139,7 +139,7 @@ namespace ZaldaFen.CompanyHog
                 return true;
             }
             // Only these exact phrases, after clean-up, start an order.
-            if (text3 == "hog" || text3 == "company hog" || text3 == "motorrad" || text3 == "bike" || text3 == "the company hog")
+            if (command == "hog" || command == "company hog" || command == "motorrad" || command == "bike" || command == "the company hog")
             {
                 HogShop.awaitingConfirm = true;
                 __result = HogShop.Node($"Du bestellst einen Company Hog (Motorrad).\nGesamtpreis: ${HogShop.Price}.\n\nBitte CONFIRM oder DENY eingeben.\n\n");
@@ -160,22 +160,22 @@ namespace ZaldaFen.CompanyHog
             }
             // Takes the line around the first "Cruiser" and copies it only if it shows a "$"
             // price.
-            int num = __result.IndexOf("Cruiser");
-            if (num >= 0)
+            int cruiserPos = __result.IndexOf("Cruiser");
+            if (cruiserPos >= 0)
             {
-                int num2 = __result.IndexOf('\n', num);
-                if (num2 < 0)
+                int lineEnd = __result.IndexOf('\n', cruiserPos);
+                if (lineEnd < 0)
                 {
-                    num2 = __result.Length;
+                    lineEnd = __result.Length;
                 }
-                int num3 = __result.LastIndexOf('\n', num) + 1;
-                string text = __result.Substring(num3, num2 - num3);
-                if (text.Contains("$"))
+                int lineStart = __result.LastIndexOf('\n', cruiserPos) + 1;
+                string line = __result.Substring(lineStart, lineEnd - lineStart);
+                if (line.Contains("$"))
                 {
                     // Swaps the Cruiser name for Company Hog, sets the price from Price, and
                     // inserts the copy right after the Cruiser line.
-                    string text2 = Regex.Replace(text.Replace("Company Cruiser", "Company Hog").Replace("Cruiser", "Company Hog"), "\\$\\s*\\d+", "$$" + HogShop.Price);
-                    __result = __result.Insert(num2, "\n" + text2);
+                    string hogLine = Regex.Replace(line.Replace("Company Cruiser", "Company Hog").Replace("Cruiser", "Company Hog"), "\\$\\s*\\d+", "$$" + HogShop.Price);
+                    __result = __result.Insert(lineEnd, "\n" + hogLine);
                 }
             }
         }

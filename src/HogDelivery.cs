@@ -286,13 +286,13 @@ public class HogDelivery : MonoBehaviour
         hangNow = hang;
         if (!released && bikeVis != null)
         {
-            Vector3 bottom = ship.position - Vector3.up * hang;
+            Vector3 hangPoint = ship.position - Vector3.up * hang;
             // Sets the root so the bike's bottom is bikeH below the hang point, which puts the
             // bike's top exactly at the hang point.
-            bikeVis.transform.position = bottom - Vector3.up * bikeH + Vector3.up * rootAboveBottom;
+            bikeVis.transform.position = hangPoint - Vector3.up * bikeH + Vector3.up * rootAboveBottom;
             bikeVis.transform.rotation = rot * Quaternion.Euler(0f, 0f, Mathf.Sin(t * 1.7f) * 2f);
-            // Despite the name, this is the bike's top point.
-            Vector3 center = bikeVis.transform.position + Vector3.up * (bikeH - rootAboveBottom);
+            // The bike's top point.
+            Vector3 bikeTop = bikeVis.transform.position + Vector3.up * (bikeH - rootAboveBottom);
             Vector3 fwd = rot * Vector3.forward;
             Vector3 side = rot * Vector3.right;
             for (int i = 0; i < ropes.Count; i++)
@@ -302,7 +302,7 @@ public class HogDelivery : MonoBehaviour
                 // splay outward toward the bike.
                 Vector3 off = (i < 2 ? fwd : -fwd) * 0.7f + (i % 2 == 0 ? side : -side) * 0.35f;
                 ropes[i].SetPosition(0, ship.position + off * 0.6f);
-                ropes[i].SetPosition(1, center + off * 0.8f);
+                ropes[i].SetPosition(1, bikeTop + off * 0.8f);
             }
         }
     }

@@ -353,14 +353,14 @@ public class ScoutTrailer : MonoBehaviour {
 
         // Starre Deichsel: feste 3D-Laenge von der Hitch zur Achse; die Hoehe
         // bestimmt nur, wie viel davon waagerecht bleibt.
-        float axleH = Vector3.Scale(axleLocal, transform.lossyScale).magnitude;
+        float barLen = Vector3.Scale(axleLocal, transform.lossyScale).magnitude;
         // The height drop is capped at 90% of the length, and the rest stays horizontal. For
         // example, a length of 1.93 and a drop of -0.5 leave about 1.87 horizontal, so the
         // distance stays fixed.
-        float dz = Mathf.Clamp(want.y - hp.y, -axleH * 0.9f, axleH * 0.9f);
-        float rr = Mathf.Sqrt(Mathf.Max(0.01f, axleH * axleH - dz * dz));
-        Vector3 want2 = Vector3.ProjectOnPlane(want - hp, Vector3.up).normalized;
-        want = new Vector3(hp.x, hp.y + dz, hp.z) + want2 * rr;
+        float dy = Mathf.Clamp(want.y - hp.y, -barLen * 0.9f, barLen * 0.9f);
+        float rr = Mathf.Sqrt(Mathf.Max(0.01f, barLen * barLen - dy * dy));
+        Vector3 towDir = Vector3.ProjectOnPlane(want - hp, Vector3.up).normalized;
+        want = new Vector3(hp.x, hp.y + dy, hp.z) + towDir * rr;
         // Horizontal distance the axle moved this frame, used to spin the wheels.
         float roll = Vector3.Distance(    // abgerollte Strecke fuers Drehen
             Vector3.ProjectOnPlane(want, Vector3.up),
@@ -371,16 +371,16 @@ public class ScoutTrailer : MonoBehaviour {
 
         Vector3 target = Vector3.ProjectOnPlane(hp - axleW, Vector3.up);
         if (target.sqrMagnitude < 1e-6f) target = bike.transform.forward;
-        Quaternion visual = Quaternion.LookRotation(target.normalized, Vector3.up);
+        Quaternion yaw = Quaternion.LookRotation(target.normalized, Vector3.up);
         // Ausrichtung: Blick zur Hitch, dann um die Querachse gekippt, bis
         // die Achse auf der berechneten Position liegt.
         Vector3 lAxle = Vector3.Scale(axleLocal, transform.lossyScale);
         // Axle offset in the yaw-only frame. Rotating the authored axle offset onto it pitches the
         // trailer so its axle lands on axleW while its origin stays at the hitch.
-        Vector3 fr = Quaternion.Inverse(visual) * (axleW - hp);
-        Quaternion flip = Quaternion.FromToRotation(
+        Vector3 fr = Quaternion.Inverse(yaw) * (axleW - hp);
+        Quaternion tilt = Quaternion.FromToRotation(
             new Vector3(0f, lAxle.y, lAxle.z), new Vector3(0f, fr.y, fr.z));
-        transform.rotation = visual * flip;
+        transform.rotation = yaw * tilt;
         transform.position = hp;
         if (wheels != null && wheelW > 0.01f) {
             // Rolled distance divided by radius gives the angle; 0.35 rolled on a radius of 0.35

@@ -207,10 +207,10 @@ namespace CompanyHogMod
                 // The clip length is in frames per channel, so the interleaved count is divided by
                 // the channel count. Example: 4000 samples of stereo data give a 2000-frame clip.
                 // Passing false creates a fully loaded clip rather than a streamed one.
-                AudioClip c2 = AudioClip.Create(name, n / ch, ch, rate, false);
+                AudioClip clip = AudioClip.Create(name, n / ch, ch, rate, false);
                 // Writes the interleaved float buffer from the clip's first frame.
-                c2.SetData(f, 0);
-                return c2;
+                clip.SetData(f, 0);
+                return clip;
             }
             catch (Exception ex) { Log.LogWarning("WAV " + path + ": " + ex.Message); return null; }
         }

@@ -357,10 +357,10 @@ public partial class HogBike : MonoBehaviour, IHittable
         if (tankTrigger != null)
         {
             // Tankfeld offen, solange der Roller heil ist, nicht getankt wird, niemand drauf sitzt und der Spieler eine Gallone hält
-            var lp0 = HogController.LocalPlayer();
+            var lp = HogController.LocalPlayer();
             // Open only when the bike is intact, no refuel is running, nobody rides it and the
             // local player holds a petrol can.
-            bool open = !wrecked && refuelT < 0f && rider == null && lp0 != null && HogFuelItem.IsPetrol(lp0.currentlyHeldObjectServer);
+            bool open = !wrecked && refuelT < 0f && rider == null && lp != null && HogFuelItem.IsPetrol(lp.currentlyHeldObjectServer);
             if (tankTrigger.interactable != open) tankTrigger.interactable = open;
             // Sitz-Knopf für die, die nichts in der Hand haben, sonst deckt er den Tank ab
             if (seatTrigger != null)
@@ -388,8 +388,8 @@ public partial class HogBike : MonoBehaviour, IHittable
             // of 1, with a minimum of 0.5. With FuelMinutes 10 and a use of 0.65, a full tank
             // lasts about 15.4 minutes.
             fuel = Mathf.Max(0f, fuel - use * dt / (Mathf.Max(0.5f, Plugin.FuelMinutes.Value) * 60f));
-            var lpF = HogController.LocalPlayer();
-            bool amRider = rider != null && rider == lpF;
+            var lp = HogController.LocalPlayer();
+            bool amRider = rider != null && rider == lp;
             if (fuel < 0.15f && !lowFuelWarned)
             {
                 lowFuelWarned = true;
@@ -506,8 +506,8 @@ public partial class HogBike : MonoBehaviour, IHittable
         // sequence ends normally; it never moves the clock back.
         if (abortIt && refuelT < refuelTotal - HoseTime) refuelT = refuelTotal - HoseTime;
         // der Deckel ist offen, solange getankt wird, und geht kurz vor dem Ende zu
-        bool lid = refuelT < refuelTotal - 0.2f;
-        capOpen = Mathf.MoveTowards(capOpen, lid ? 1f : 0f, dt * 4f);
+        bool lidOpen = refuelT < refuelTotal - 0.2f;
+        capOpen = Mathf.MoveTowards(capOpen, lidOpen ? 1f : 0f, dt * 4f);
         ApplyCap();
         // fillT rises from 0 at HoseTime + 0.2 s to 1 after refuelFill more seconds.
         float fillT = Mathf.Clamp01((refuelT - HoseTime - 0.2f) / refuelFill);
@@ -566,7 +566,7 @@ public partial class HogBike : MonoBehaviour, IHittable
         var p0 = st;
         // The first control point leaves the spout sideways toward the bike, up to 0.2 m out and
         // 0.08 m up.
-        var p1 = st + flat.normalized * Mathf.Min(0.2f, flat.magnitude * HoseTime) + Vector3.up * 0.08f;
+        var p1 = st + flat.normalized * Mathf.Min(0.2f, flat.magnitude * 0.4f) + Vector3.up * 0.08f;
         // The last two control points drop straight down onto the filler, so the hose enters it
         // from above.
         var p2 = en + Vector3.up * 0.28f;

@@ -73,15 +73,14 @@ namespace ZaldaFen.CompanyHog
                     p.transform.position += applied - shift; shift = applied;
                     if (shift.magnitude >= 0.0599f) break;
                 }
-                Vector3 biF = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
-                Vector3 venLcube = Wrist(griL.position, biF), venRcube = Wrist(griR.position, biF);
+                Vector3 wristL = Wrist(griL.position, bikeFwd), wristR = Wrist(griR.position, bikeFwd);
                 // GripHand runs after Solve because it reads the hand position that the arm solve
                 // has just set. The outward vector is -right for the left arm so that the elbows
                 // splay apart.
-                Solve(cdl, venLcube, -transform.right, biF); GripHand(cdl.tip, griL.position, biF);
-                Solve(cdr, venRcube, transform.right, biF); GripHand(cdr.tip, griR.position, biF);
-                if (p.leftArmRig != null) { Solve(p.leftArmRig.data, venLcube, -transform.right, biF); GripHand(p.leftArmRig.data.tip, griL.position, biF); }
-                if (p.rightArmRig != null) { Solve(p.rightArmRig.data, venRcube, transform.right, biF); GripHand(p.rightArmRig.data.tip, griR.position, biF); }
+                Solve(cdl, wristL, -transform.right, bikeFwd); GripHand(cdl.tip, griL.position, bikeFwd);
+                Solve(cdr, wristR, transform.right, bikeFwd); GripHand(cdr.tip, griR.position, bikeFwd);
+                if (p.leftArmRig != null) { Solve(p.leftArmRig.data, wristL, -transform.right, bikeFwd); GripHand(p.leftArmRig.data.tip, griL.position, bikeFwd); }
+                if (p.rightArmRig != null) { Solve(p.rightArmRig.data, wristR, transform.right, bikeFwd); GripHand(p.rightArmRig.data.tip, griR.position, bikeFwd); }
                 // Mount sets four log lines, the first 1.5 s after mounting and then one per
                 // second.
                 if (diagLeft > 0 && Time.time >= diagNext)
@@ -246,7 +245,7 @@ namespace ZaldaFen.CompanyHog
             var p = rider;
             ShowOwnLegs(p, false);
             rider = null;
-            HogNet.SendSimple(4, netId);
+            HogNet.SendSimple(HogNet.MDismount, netId);
             if (display) HogNet.SendDisplay(null);
             LocalRiding = false;
             if (ActiveRide == this) ActiveRide = null;
@@ -507,9 +506,9 @@ namespace ZaldaFen.CompanyHog
                     // Crack, gauge, taillight, glass and light materials keep their look.
                     if (m.name.StartsWith("Crack") || m.name.StartsWith("Gauge") || m.name.StartsWith("Taillight") || m.name.Contains("Glass") || m.name.Contains("Light")) continue;
                     float staerke = 0.3f + 0.25f * (float)zufall.NextDouble();
-                    Color staer = Color.Lerp(erde, bronze, (float)zufall.NextDouble());
+                    Color farbton = Color.Lerp(erde, bronze, (float)zufall.NextDouble());
                     foreach (var prop in new[] { "_BaseColor", "_Color" })
-                        if (m.HasProperty(prop)) { var c = m.GetColor(prop); Color nu = Color.Lerp(c, staer, staerke) * (0.82f - 0.1f * (float)zufall.NextDouble()); nu.a = c.a; m.SetColor(prop, nu); }
+                        if (m.HasProperty(prop)) { var c = m.GetColor(prop); Color nu = Color.Lerp(c, farbton, staerke) * (0.82f - 0.1f * (float)zufall.NextDouble()); nu.a = c.a; m.SetColor(prop, nu); }
                     if (m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", m.GetFloat("_Smoothness") * 0.3f);
                     if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", m.GetFloat("_Metallic") * 0.45f);
                     faerbt++;

@@ -185,14 +185,14 @@ namespace ZaldaFen.CompanyHog
             yawDeg += pendingYaw;
             pendingYaw = 0f;
 
-            // Schlupf (FU B14/B15): die Fahrtrichtung folgt der Lenkung exponentiell, beim Driften langsamer.
+            // Schlupf: die Fahrtrichtung folgt der Lenkung exponentiell, beim Driften langsamer.
             float rate = Mathf.Lerp(18f, Plugin.DriftSlide.Value, drift);
             {
                 // The fraction 1 − exp(−rate·dt) keeps the smoothing independent of step length.
                 // With rate 18 and dt 0.02 it is 0.30, so slideYaw closes 30 % of the gap to
                 // yawDeg each step; drift lowers the rate toward DriftSlide.
-                float DriftBack = 1f - Mathf.Exp(-rate * Time.fixedDeltaTime);
-                slideYaw = Mathf.LerpAngle(slideYaw, yawDeg, DriftBack);
+                float catchUp = 1f - Mathf.Exp(-rate * Time.fixedDeltaTime);
+                slideYaw = Mathf.LerpAngle(slideYaw, yawDeg, catchUp);
             }
 
             // Wheel points are cached once in local space, with fixed offsets when a wheel
@@ -216,11 +216,11 @@ namespace ZaldaFen.CompanyHog
             // Rays start 1.2·sc above the highest of the old wheels and the origin, and reach
             // 1.5·sc + 0.6 below the lowest wheel. With sc = 1, wheels at 10 and 10.4 and origin
             // 10.2, a ray starts at 11.6 and reaches down to 7.9.
-            float baseGound = Mathf.Max(frontOld.y, rearOld.y, origin.y) + 1.2f * sc;
-            bool frontDown = GroundBelow(new Vector3(front.x, baseGound, front.z), baseGound - Mathf.Min(frontOld.y, rearOld.y) + 1.5f * sc + 0.6f, out Vector3 fHit);
-            bool rearDown = GroundBelow(new Vector3(rear.x, baseGound, rear.z), baseGound - Mathf.Min(frontOld.y, rearOld.y) + 1.5f * sc + 0.6f, out Vector3 rHit);
+            float rayStartY = Mathf.Max(frontOld.y, rearOld.y, origin.y) + 1.2f * sc;
+            bool frontDown = GroundBelow(new Vector3(front.x, rayStartY, front.z), rayStartY - Mathf.Min(frontOld.y, rearOld.y) + 1.5f * sc + 0.6f, out Vector3 fHit);
+            bool rearDown = GroundBelow(new Vector3(rear.x, rayStartY, rear.z), rayStartY - Mathf.Min(frontOld.y, rearOld.y) + 1.5f * sc + 0.6f, out Vector3 rHit);
 
-            // Bodenraeder senken, Luftraeder heben (FU B12a) – skaliert mit Upgrade (FU 20.7)
+            // Bodenraeder senken, Luftraeder heben – skaliert mit Upgrade
             float tol = (wheelRadius + 0.03f) * sc + 0.3f;
             // A ray hit counts only within tol below the wheel's old height; with wheelRadius 0.34
             // and sc 1, tol = 0.67, and deeper hits count as air.
@@ -232,7 +232,7 @@ namespace ZaldaFen.CompanyHog
             if (FallSafety(frontDown || rearDown))
                 return;
 
-            // Steigung (FU B17/B22/B29)
+            // Steigung
             float maxP = Plugin.MaxPitch.Value;
             // Defaulting to the current pitch makes the unknown cases hold their pitch.
             float target = pitchNow;
@@ -246,10 +246,10 @@ namespace ZaldaFen.CompanyHog
                 if (hyp > 0.05f) target = Mathf.Atan2(d.y, hyp) * Mathf.Rad2Deg;
             }
             else if (grounded)
-                target = 0f;                 // ein Rad berührt nur – nicht raten (FU B22)
+                target = 0f;                 // ein Rad berührt nur – nicht raten
             else
             {
-                // Luft (Flug/Nose Dive, FU B29): aus der Flugbahn, nie anhalten
+                // Luft (Flug/Nose Dive): aus der Flugbahn, nie anhalten
                 Vector3 v = rb.velocity;
                 // In the air the nose follows the flight path, but only above 1 unit of horizontal
                 // speed.
@@ -257,7 +257,7 @@ namespace ZaldaFen.CompanyHog
                 if (hyp > 1f) target = Mathf.Atan2(v.y, hyp) * Mathf.Rad2Deg;
             }
             groundSlope = grounded ? target : 0f;
-            // Kipp-Schutz (FU B24/B32): ueber der Kipp-Grenze ist Bergauf-Fahren gesperrt.
+            // Kipp-Schutz: ueber der Kipp-Grenze ist Bergauf-Fahren gesperrt.
             // 0.3s, damit nur stehendes/angestemmtes Kippen ausloest, nicht durchfahrene Kanten.
             bool steepNow = grounded && ((speed >= 0f && groundSlope > Plugin.MaxClimb.Value) || (speed < 0f && groundSlope < -Plugin.MaxClimb.Value));
             // Forward (or zero) speed tests the uphill angle; reverse tests the negative angle,
@@ -275,7 +275,7 @@ namespace ZaldaFen.CompanyHog
             Quaternion body = Quaternion.Euler(-pitchNow, yawDeg, 0f);
             rb.MoveRotation(body);
 
-            // Kinematisch parken wenn alle Bedingungen zutreffen (FU 20.6)
+            // Kinematisch parken wenn alle Bedingungen zutreffen
             bool park = grounded && wreckHop <= 0f && Mathf.Abs(speed) < 0.03f
                 && failT < 0f && Mathf.Abs(target - pitchNow) < 0.5f;
             // The parking conditions must hold for more than 0.35 s before the body turns
@@ -283,12 +283,12 @@ namespace ZaldaFen.CompanyHog
             parkTimer = park ? parkTimer + Time.fixedDeltaTime : 0f;
             bool parkKinematic = parkTimer > 0.35f;
             if (rb.isKinematic != parkKinematic) rb.isKinematic = parkKinematic;
-            if (parkKinematic)              // geparkt: weder springt das Rad (FU B12),
+            if (parkKinematic)              // geparkt: weder springt das Rad,
                 return;                     // noch rinnt es lokale Strassenneigung hinab
             // Spin is cleared so rotation comes only from MoveRotation.
             rb.angularVelocity = Vector3.zero;
 
-            // Fahren; ein Boden-Wheelie kippt die Fahrtrichtung mit (B30)
+            // Fahren; ein Boden-Wheelie kippt die Fahrtrichtung mit
             Vector3 vel;
             if (grounded)
             {
@@ -297,7 +297,7 @@ namespace ZaldaFen.CompanyHog
                 vel = Quaternion.Euler(-pitchNow, slideYaw, 0f) * Vector3.forward * speed;
                 if (tooSteep && speed > 0f)
                     vel = Vector3.zero;     // zu steil: vorwaerts geht es nicht weiter
-                // kein Abheben (FU B12) – sanft absenken, aber nicht gegen wachsenden Fall
+                // kein Abheben – sanft absenken, aber nicht gegen wachsenden Fall
                 vel.y -= 0.4f;
                 // A fall faster than the 0.4 press-down by more than 0.5 is kept: at rb.velocity.y
                 // = −3, vel.y stays −3 instead of −0.4.
@@ -305,7 +305,7 @@ namespace ZaldaFen.CompanyHog
             }
             else
             {
-                // Flug (FU B26/B29): ballistisch, in der Luft keine Drift
+                // Flug: ballistisch, in der Luft keine Drift
                 vel = Quaternion.Euler(0f, slideYaw, 0f) * Vector3.forward * speed * Mathf.Cos(pitchNow * Mathf.Deg2Rad);
                 // Horizontal speed in the air is scaled by cos(pitch), and vertical velocity
                 // carries over from the body.
@@ -322,7 +322,7 @@ namespace ZaldaFen.CompanyHog
         /// is blended from the prior rotations by w, which ramps in over 0.12 s and out from 0.42 s
         /// to 0.55 s; at kickT = 0.485, w = 0.5.
         /// </summary>
-        internal void KickLeg(PlayerControllerB p)         // FU 21.1: rechter Beinknochen nur am eigenen Fahrer
+        internal void KickLeg(PlayerControllerB p)         // rechter Beinknochen nur am eigenen Fahrer
         {
             if (kickT < 0 || kicker != p || kickPedal == null) return;
 
@@ -358,7 +358,7 @@ namespace ZaldaFen.CompanyHog
         /// released. paddleW eases toward 1 at 4 per second while paddleDir is nonzero, and toward
         /// 0 when it is zero.
         /// </summary>
-        internal void PaddleLegs(PlayerControllerB p)               // FU 21.1: Nachlauf-Paddeln
+        internal void PaddleLegs(PlayerControllerB p)               // Nachlauf-Paddeln
         {
             if (p == null || (p != rider && p != remoteRider))
             {
@@ -386,10 +386,10 @@ namespace ZaldaFen.CompanyHog
                 }
             }
 
-            float kmh = Mathf.Abs(speed);
+            float absSpeed = Mathf.Abs(speed);
             // The phase advances max(0.6, |speed|/0.9) cycles per second, so speed 2.7 gives 3.
             // Repeat wraps it into 0–1.
-            paddlePhase = Mathf.Repeat(paddlePhase + Time.deltaTime * Mathf.Max(0.6f, kmh / 0.9f), 1f);
+            paddlePhase = Mathf.Repeat(paddlePhase + Time.deltaTime * Mathf.Max(0.6f, absSpeed / 0.9f), 1f);
             Vector3 fwdP = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
             Vector3 right = Vector3.Cross(Vector3.up, fwdP);
             Vector3 seatP = (seat != null ? seat.position : transform.position) + fwdP * 0.12f;
@@ -428,7 +428,7 @@ namespace ZaldaFen.CompanyHog
         /// That setup is abandoned if the gameplay camera sits under one of those siblings. Later
         /// calls with on only shrink the recorded bones again and turn shadow casting on.
         /// </summary>
-        internal void ShowOwnLegs(PlayerControllerB p, bool on)   // FU 21.1: eigene Beine zeigen
+        internal void ShowOwnLegs(PlayerControllerB p, bool on)   // eigene Beine zeigen
         {
             try
             {
@@ -524,14 +524,14 @@ namespace ZaldaFen.CompanyHog
             LeaveCheck(rider, true);
             if (rider == null) return;
 
-            // Sitz (FU 21.0)
+            // Sitz
             Vector3 restPos = (seat != null ? seat.position : transform.position + Vector3.up * 0.75f * transform.localScale.y)
                             + Vector3.up * Plugin.SeatOffset.Value;
             // The rider goes to the seat, or 0.75·scale above the bike origin, raised by
             // SeatOffset.
             rider.transform.position = restPos;
 
-            // Auge auf die Lenkerenden (FU 20.2b): hinter den Enden, leicht darueber
+            // Auge auf die Lenkerenden: hinter den Enden, leicht darueber
             Camera cam = rider.gameplayCamera;
             if (cam != null && handleL != null && handleR != null)
             {
@@ -544,27 +544,27 @@ namespace ZaldaFen.CompanyHog
                 Vector3 eye = grip - bikeFwd * Plugin.EyeBehindBars.Value + Vector3.up * Plugin.EyeAboveBars.Value;
                 rider.transform.position += eye - cam.transform.position;
             }
-            if (kickDip > 0f)  // Stempeln in den Schultern mitpumpen (FU B29)
+            if (kickDip > 0f)  // Stempeln in den Schultern mitpumpen
                 rider.transform.position += Vector3.down * (0.06f * kickDip);
             if (cam != null)
             {
                 var e = cam.transform.localEulerAngles;
                 // The roll is set in local euler angles from lean times CameraLean; camRolled
                 // records that the roll was changed.
-                e.z = lean * Plugin.CameraLean.Value;  // (FU B16a)
+                e.z = lean * Plugin.CameraLean.Value;
                 cam.transform.localEulerAngles = e;
                 camRolled = true;
             }
             GripBars(rider);
 
-            // Visier dranhaengen (FU B29)
+            // Visier dranhaengen
             if (rider.localVisor != null && rider.localVisorTargetPoint != null)
             {
                 rider.localVisor.position = rider.localVisorTargetPoint.position;
                 rider.localVisor.rotation = rider.localVisorTargetPoint.rotation;
             }
 
-            // Landefall weg (FU B29): auf Rädern, nicht auf Füßen – egal aus welcher Höhe
+            // Landefall weg: auf Rädern, nicht auf Füßen – egal aus welcher Höhe
             rider.fallValue = 0f;
             // Fall values are cleared every frame so no landing deals fall damage, and external
             // forces cannot push the rider off the seat.

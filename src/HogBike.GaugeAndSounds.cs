@@ -52,7 +52,7 @@ namespace ZaldaFen.CompanyHog
 
             // Parent-space copies of the axis, tip offset and pivot, so these values move with the
             // bike.
-            gaugeAxisW = needle.parent.InverseTransformDirection(axisW);
+            gaugeAxisLocal = needle.parent.InverseTransformDirection(axisW);
             gaugeT0 = needle.parent.InverseTransformVector(tipRel0);
             gaugePivot = needle.parent.InverseTransformPoint(needle.position);
             // A skull failure is only logged, so the gauge keeps working without it.

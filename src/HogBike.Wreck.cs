@@ -520,7 +520,7 @@ namespace ZaldaFen.CompanyHog
             {
                 Transform par = needle.parent;
                 Vector3 center = par.TransformPoint(gaugePivot);
-                Vector3 axisW = par.TransformDirection(gaugeAxisW).normalized;
+                Vector3 axisW = par.TransformDirection(gaugeAxisLocal).normalized;
                 Vector3 t0 = par.TransformVector(gaugeT0);
                 // The needle's world length R sets the scale. Crack coordinates live in a unit
                 // disc and are scaled by glassR (R/0.86*0.97), so with R 0.086 the disc radius is

@@ -159,7 +159,7 @@ public partial class HogBike : MonoBehaviour, IHittable
     internal bool wrecked;
     internal static int InBlast;
     private int stage;
-    private Vector3 gaugeAxisW;
+    private Vector3 gaugeAxisLocal;
     private Vector3 gaugeT0;
     private Vector3 gaugePivot;
     private GameObject crackObj;

@@ -32,6 +32,11 @@ namespace ZaldaFen.CompanyHog
         /// </summary>
         internal static int PendingDeliveries;
 
+        /// <summary>
+        /// A paid Hog is still waiting or being flown in by the dropship.
+        /// </summary>
+        internal static bool HogOnItsWay => PendingDeliveries > 0 || HogDelivery.Busy;
+
         internal static bool TerminalShop = true;
 
         /// <summary>
@@ -97,7 +102,7 @@ namespace ZaldaFen.CompanyHog
                 if (command.StartsWith("c"))
                 {
                     int price = HogShop.Price;
-                    if (HogBike.Owns(false) || HogShop.PendingDeliveries > 0 || HogDelivery.Busy)
+                    if (HogBike.Owns(false) || HogShop.HogOnItsWay)
                     {
                         __result = HogShop.Node("Ihr habt schon einen Company Hog. Mehr als einen gibt es nicht.\n\n");
                         return false;

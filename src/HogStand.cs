@@ -1751,7 +1751,7 @@ namespace ZaldaFen.CompanyHog
 
             // Only one of each model is allowed. For the Hog, a delivery still pending or in flight
             // also counts as owned.
-            if (HogBike.Owns(scout) || (!scout && (HogShop.PendingDeliveries > 0 || HogDelivery.Busy)))
+            if (HogBike.Owns(scout) || (!scout && HogShop.HogOnItsWay))
             {
                 HogController.Tip("Schon vorhanden", $"Ihr habt schon einen {name}. Mehr als einen gibt es nicht.");
                 return;
